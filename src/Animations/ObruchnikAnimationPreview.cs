@@ -28,5 +28,6 @@ public struct KillConfirmation
 /// </summary>
 public enum ReactionInterrupt
 {
+    None,
     Attack,Stun,Grab,Death,Despawn,LevelChange
 }

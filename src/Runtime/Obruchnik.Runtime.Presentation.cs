@@ -292,7 +292,7 @@ namespace Obruchnik.Runtime {
 			// bounds. On failure no lease is taken, so OwnsQuery only holds if the query's
 			// generation happens to equal zero.
 			if (!Ready || cycle.Intent.MovingHigh || !Finite(start) || !Finite(end) || start < 0f || end <= start || end - start > 2.001f ||
-				phase < CombatPhase.RaiseLeft || phase > CombatPhase.RetractRight + 3) { Fail("invalid-preparation-request:" + query.InvalidReason); return; }
+				phase < CombatPhase.Prepare || phase > CombatPhase.RetractRight + 3) { Fail("invalid-preparation-request:" + query.InvalidReason); return; }
 			lease = query.ResetPresenter(automaticPath); query.ConfigurePhase(phase, start, end);
         }
         private static bool Finite(float n) => !float.IsNaN(n) && !float.IsInfinity(n);

@@ -18,7 +18,7 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
         // The native world is reset to the saved pose, so each call stages from the same starting
         // point.
         Array.Copy(savedNativePose, Rig.NativeWorld, savedNativePose.Length);
-        if (bridge.NativeHeld || bridge.NativeGrabberCount > 0 || bridge.poses.State != MonsterBodyState.Live)
+        if (bridge.NativeHeld || bridge.NativeGrabberCount > 0 || bridge.poses.State != PhysicalPoseState.Ready)
         {
             ResetBodyThreeSupport(); reason = "three-physical-owner"; return false;
         }
@@ -33,7 +33,7 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
         }
         // Combat motion control forces an abort, except that ArmsOverGait may run alongside a
         // moving task.
-        if (bridge.combat && bridge.combat.MotionControl != CombatMotionControl.None &&
+        if (bridge.combat && bridge.combat.MotionControl != CombatMotionControl.Navigation &&
             (!threeMovingTask || bridge.combat.MotionControl != CombatMotionControl.ArmsOverGait))
             RequestBodyThreeSupportAbort("three-combat-handoff");
         // A timeout during Planning fails before any leg has lifted. A timeout during AbortLand
@@ -286,7 +286,7 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
         for (int i = 0; i < 4; i++)
         { Matrix4x4 world = map * pose.native[Rig.legs[i].foot]; points[i] = world.GetColumn(3); soles[i] = (world * Rig.legs[i].footOffset).rotation; }
         usingBodyRepairSource = true;
-        if (!Rig.PoseAuthored(authored, points, soles, false, out reason, validateSupports: true)) return false;
+        if (!Rig.PoseAuthored(authored, points, soles, false, out reason, applyArmBias: true)) return false;
         ObruchnikTerrainSkinGuard guard = bridge.poses.walker.guard;
         // The guard's masks are swapped only for these clearance checks. The finally block
         // restores them even when a check fails or throws.

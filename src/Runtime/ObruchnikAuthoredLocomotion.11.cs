@@ -524,6 +524,225 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
         Array.Clear(capsulePhases, 0, capsulePhases.Length);
     }
 
+    /// <summary>
+    /// Poses the capsule gait, once per plan. The movement capsule carries the body and the legs
+    /// step beside it: a planted foot stays on its anchor, and a foot whose clip frame turns to
+    /// swing starts a step (StartCapsuleStep) whose phase runs on the distance travelled, or on
+    /// time while the body stands. While braking for a drop, each foot the sole probe left off the
+    /// floor is set down (StartDropLanding). Like Present this is one transaction: a rejected pose
+    /// restores bones, anchors, phases and contacts and returns false.
+    /// </summary>
+    private bool PresentCapsuleGait()
+    {
+        using var _ = capsuleFeetMarker.Auto();
+        ObruchnikTerrainRig.Binding[] table = Rig.bindings;
+        ObruchnikTerrainSkinGuard guard = bridge.poses.walker.guard;
+        // Read before the clip is sampled onto the bones: where the last accepted pose put each
+        // foot. An unplanted foot starts its step, or is grounded, from there.
+        for (int leg = 0; leg < 4; leg++) capsuleLiveFeet[leg] = TrajectoryLiveFoot(leg);
+        Matrix4x4[] nativeSnapshot = Rig.NativeWorld;
+        if (nativeSnapshot != null) { Array.Copy(nativeSnapshot, savedNativePose, savedNativePose.Length); }
+        for (int i = 0; i < table.Length; i++)
+        {
+            savedPositions[i] = table[i].bone.localPosition;
+            savedRotations[i] = table[i].bone.localRotation;
+        }
+        Array.Copy(anchors, savedAnchors, 4);
+        Array.Copy(anchorSoles, savedAnchorSoles, 4);
+        Array.Copy(planted, savedPlanted, 4);
+        Array.Copy(plantSerial, savedPlantSerial, 4);
+        Span<ObruchnikCapsuleFootPhase> savedPhases = stackalloc ObruchnikCapsuleFootPhase[4];
+        capsulePhases.CopyTo(savedPhases);
+        int savedContacts = contacts, savedGrounded = GroundContacts, savedAttempts = dropLandingAttempts;
+        float savedSupport = SupportHeight, savedCrouch = capsuleStairCrouch;
+        bool savedSteps = OnSteps;
+        motion.clip.SampleAnimation(gameObject, AuthoredTime);
+        // The same 0.24 s blend out of the transition pose as in Present.
+        float blend = Mathf.SmoothStep(0f, 1f, blendClock / 0.24f);
+        if (blend < 1f)
+        {
+            for (int i = 0; i < table.Length; i++)
+            {
+                Transform bone = table[i].bone;
+                bone.localPosition = Vector3.Lerp(transitionPositions[i], bone.localPosition, blend);
+                bone.localRotation = Quaternion.Slerp(transitionRotations[i], bone.localRotation, blend);
+            }
+        }
+        CaptureAuthored();
+        ApplyCompactPose();
+        if (TerrainMode)
+        {
+            // Treads are fitted through StairHingeClear, which reads the stairs around the hips and
+            // the players' reserve from this capture.
+            if (passageLegHulls == null) BindPassageHulls(guard);
+            CaptureHingeWorld(authored, (int)guard.terrainMask, true);
+        }
+        int frame = motion.Frame(AuthoredTime);
+        Matrix4x4 desiredMap = transform.localToWorldMatrix * Rig.nativeToLocal;
+        // A terrain body stalled for half a second gathers its feet toward the root instead of
+        // reaching on.
+        bool recapture = TerrainMode && capsuleStallTime > .5f;
+        bool advancing = capsuleCommand > .01f && capsuleTravelled >= .001f;
+        contacts = GroundContacts = 0;
+        SupportHeight = 0f;
+        float low = float.PositiveInfinity, high = float.NegativeInfinity;
+        for (int leg = 0; leg < 4; leg++)
+        {
+            ref ObruchnikCapsuleFootPhase phase = ref capsulePhases[leg];
+            var rigLeg = Rig.legs[leg];
+            Matrix4x4 live = capsuleLiveFeet[leg];
+            bool stance = (motion.contacts[frame] & 1 << leg) != 0;
+            phase.ObserveStance(stance);
+            if (phase.InFlight)
+            {
+                if (phase.Advance(capsuleTravelled, capsuleDeltaTime, advancing))
+                {
+                    anchors[leg] = capsuleTarget[leg];
+                    anchorSoles[leg] = capsuleTargetSole[leg];
+                    planted[leg] = true;
+                    plantSerial[leg]++;
+                }
+            }
+            else if (dropSupportMask >= 0 && (dropSupportMask & 1 << leg) == 0 && dropLandingAttempts < 8 &&
+                !CapsuleSoleTouches(leg, live * rigLeg.footOffset))
+            {
+                // At most eight landings are tried per drop, so a foot over the edge does not
+                // probe on every frame.
+                dropLandingAttempts++;
+                if (StartDropLanding(leg, live)) planted[leg] = false;
+            }
+            else if (!stance && phase.CanBegin && StartCapsuleStep(leg, frame, live, recapture))
+            {
+                planted[leg] = false;
+            }
+            if (!phase.InFlight && !planted[leg])
+            {
+                // A foot neither planted nor stepping (on entering the gait, or after a rejected
+                // step) is grounded near where it is, within the height change a step may take.
+                // Without ground it follows the clip until one of its steps lands.
+                Quaternion sole = (live * rigLeg.footOffset).rotation;
+                if (!FindGround(leg, live.GetColumn(3), sole, out Vector3 floor, out float height) ||
+                    Mathf.Abs(height - transform.position.y) > (TerrainMode ? .6f : .12f))
+                {
+                    Matrix4x4 clip = desiredMap * authored[rigLeg.foot];
+                    points[leg] = clip.GetColumn(3);
+                    soles[leg] = (clip * rigLeg.footOffset).rotation;
+                    continue;
+                }
+                anchors[leg] = floor;
+                anchorSoles[leg] = sole;
+                planted[leg] = true;
+                plantSerial[leg]++;
+            }
+            if (phase.InFlight)
+            {
+                float progress = phase.Progress;
+                Vector3 from = capsuleFrom[leg], to = capsuleTarget[leg];
+                if (TerrainMode && dropSupportMask < 0)
+                {
+                    // As in TraversalFeet: the foot crosses only between 20% and 80% of the
+                    // phase, rising to the tread apex in the first quarter and settling in the
+                    // last, so it clears the riser.
+                    points[leg] = Vector3.Lerp(from, to, Mathf.SmoothStep(0f, 1f, (progress - .2f) / .6f));
+                    points[leg].y = progress < .25f
+                        ? Mathf.Lerp(from.y, capsuleTreadApex[leg], Mathf.SmoothStep(0f, 1f, progress / .25f))
+                        : progress > .75f
+                            ? Mathf.Lerp(capsuleTreadApex[leg], to.y, Mathf.SmoothStep(0f, 1f, (progress - .75f) / .25f))
+                            : capsuleTreadApex[leg];
+                }
+                else
+                {
+                    // A drop landing only comes down; other steps take the phase's arc.
+                    points[leg] = Vector3.Lerp(from, to, progress) +
+                        Vector3.up * (dropSupportMask < 0 ? ObruchnikCapsuleFootPhase.Lift(progress) : 0f);
+                }
+                soles[leg] = Quaternion.Slerp(capsuleFromSole[leg], capsuleTargetSole[leg],
+                    Mathf.SmoothStep(0f, 1f, progress));
+                continue;
+            }
+            points[leg] = anchors[leg];
+            soles[leg] = anchorSoles[leg];
+            contacts |= 1 << leg;
+            GroundContacts++;
+            // Ground's height: 0.111 below the foot target.
+            float support = anchors[leg].y - .111f;
+            SupportHeight += support;
+            low = Mathf.Min(low, support);
+            high = Mathf.Max(high, support);
+        }
+        // Planted feet more than 4 cm apart in height stand on steps, as in Present.
+        OnSteps = high - low > .04f;
+        // On steps in terrain mode the body crouches by the treads' spread, at most 8 cm and at
+        // 0.25 m/s, so the hips stay low enough for the lower feet. LimitSupportHeight keeps it
+        // above the lowest anchor.
+        capsuleStairCrouch = Mathf.MoveTowards(capsuleStairCrouch,
+            TerrainMode && OnSteps ? Mathf.Min(.08f, high - low) : 0f, capsuleDeltaTime * .25f);
+        if (GroundContacts > 0)
+        {
+            SupportHeight = SupportHeight / GroundContacts - capsuleStairCrouch;
+            LimitSupportHeight();
+        }
+        string fail;
+        bool reached;
+        var previousClearance = Rig.AuthoredLegClearance;
+        bool previousPitch = Rig.PreferAuthoredPitch;
+        try
+        {
+            if (TerrainMode)
+            {
+                // On stairs the legs are solved against the captured treads with the authored
+                // pitch preferred, as TryCapsuleTread fitted them.
+                Rig.AuthoredLegClearance = stairHingeClearance ??
+                    (stairHingeClearance = StairHingeClear);
+                Rig.PreferAuthoredPitch = true;
+            }
+            // As Present poses a capsule body: feet corrected, a foot out of reach left on its
+            // link, and 6 mm allowed to the skin.
+            reached = Rig.PoseAuthored(authored, points, soles, true, out fail, true, true) && guard.Clear(0.006f);
+        }
+        finally
+        {
+            Rig.PreferAuthoredPitch = previousPitch;
+            Rig.AuthoredLegClearance = previousClearance;
+        }
+        if (!reached)
+        {
+            RejectedPoses++;
+            LastFailure = (fail ?? guard.LastFailure) + " motion=" + MotionName + " t=" + AuthoredTime.ToString();
+            for (int i = 0; i < table.Length; i++)
+            {
+                table[i].bone.localPosition = savedPositions[i];
+                table[i].bone.localRotation = savedRotations[i];
+            }
+            Array.Copy(savedAnchors, anchors, 4);
+            Array.Copy(savedAnchorSoles, anchorSoles, 4);
+            Array.Copy(savedPlanted, planted, 4);
+            Array.Copy(savedPlantSerial, plantSerial, 4);
+            savedPhases.CopyTo(capsulePhases);
+            contacts = savedContacts;
+            GroundContacts = savedGrounded;
+            SupportHeight = savedSupport;
+            OnSteps = savedSteps;
+            capsuleStairCrouch = savedCrouch;
+            dropLandingAttempts = savedAttempts;
+            if (nativeSnapshot != null) { Array.Copy(savedNativePose, nativeSnapshot, savedNativePose.Length); }
+            // Later queries in this step see the rolled-back body.
+            Physics.SyncTransforms();
+            PoseRejected?.Invoke(LastFailure);
+            return false;
+        }
+        Rig.Commit();
+        for (int i = 0; i < 4; i++)
+        {
+            var walkerFoot = bridge.poses.walker.feet[i];
+            walkerFoot.position = points[i];
+            walkerFoot.rotation = soles[i];
+            walkerFoot.swing = (contacts & 1 << i) == 0;
+            bridge.poses.walker.feet[i] = walkerFoot;
+        }
+        return true;
+    }
+
     private bool CapsuleSoleTouches(int leg, Matrix4x4 sole)
     {
         foreach (Vector3 soleOffset in Rig.legs[leg].soleOffsets)

@@ -51,7 +51,7 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
         bool eligible = requested && strideCycleStand != null && !TerrainMode && !clearanceMode
             && Time.timeAsDouble >= strideCycleRetryAt
             && Vector3.Dot(transform.forward, forward) > 0.97f
-            && (!bridge.combat || bridge.combat.MotionControl == CombatMotionControl.AllLegsAvailable
+            && (!bridge.combat || bridge.combat.MotionControl == CombatMotionControl.Navigation
                 || bridge.combat.MotionControl == CombatMotionControl.ArmsOverGait);
         if (strideCycleActive)
         {

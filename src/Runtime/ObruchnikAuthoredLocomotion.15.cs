@@ -350,7 +350,7 @@ namespace Obruchnik.Runtime
                                     if (NarrowConditions.HeadroomFit && required / stridePlan > NarrowConditions.HeadroomFraction + 1e-6f)
                                     { passageSearchFailure = "headroom"; continue; }
                                     yield return new PassageSupportPlan(unproven,
-                                        4 * LocomotionCadence.Seconds, next, retreat, -1, TimedCarryFraction: first.Value * LocomotionCadence.Stride / required);
+                                        4 * LocomotionCadence.Seconds, next, retreat, -1);
                                     continue;
                                 }
                                 yield return new PassageSupportPlan(unproven,
@@ -402,6 +402,112 @@ namespace Obruchnik.Runtime
                 shape.lift, shape.yaw, out plan);
         }
 
+        private bool TryLinkedPassageTarget(int leg, float trailing, float inset, float lift, float yaw,
+            out PassageStep step)
+        {
+            // The caller has measured the trailing. The foot is brought to just ahead of its hip:
+            // the reach is that trailing plus 0.02 m, the cap every passage reach keeps.
+            return TryPassageTarget(leg, trailing + 0.02f, inset, lift, yaw, out step);
+        }
+
+        /// <summary>
+        /// A chained step moves the rear leg the first step leaves (rest z below zero) once the
+        /// first has landed; -1 means no such leg.
+        /// </summary>
+        private int ChainedPassageLeg(PassageStep first)
+        {
+            for (var leg = 0; leg < 4; leg++)
+                if (leg != first.leg && Rig.legs[leg].rest.z < 0f) return leg;
+            return -1;
+        }
+
+        private bool TryChainedPassageStep(PassageStep first, float reach, float inset, float lift,
+            out PassageStep next, out string failure)
+        {
+            next = default; failure = "chained-no-rear-leg";
+            var leg = ChainedPassageLeg(first);
+            if (leg < 0) return false;
+            // The same reach, inset and lift as the first step, under the same cap: the chained
+            // leg's own trailing plus 0.02 m.
+            failure = TryPassageTarget(leg, Mathf.Min(reach, PassageTrailing(leg) + 0.02f), inset, lift,
+                0f, out next) ? null : "chained-no-footing";
+            return failure == null;
+        }
+
+        private bool TryChainedPassageStep(PassageStep first, bool requireTrailing, float lift,
+            out PassageStep next, out string failure)
+        {
+            next = default; failure = "chained-no-rear-leg";
+            var leg = ChainedPassageLeg(first);
+            if (leg < 0) return false;
+            var trailing = PassageTrailing(leg);
+            // Trailing less than the 0.12 m a linked rear swing needs leaves nothing to swing into.
+            if (requireTrailing && trailing < 0.12f) { failure = "chained-rear-not-trailing"; return false; }
+            // The first step's inset, measured from its hip line toward the centre, is mirrored
+            // onto the chained leg's side.
+            var inset = Vector3.Dot(first.from - first.to,
+                Vector3.Cross(Vector3.up, timedRearAxis) * Mathf.Sign(Rig.legs[first.leg].rest.x));
+            failure = TryLinkedPassageTarget(leg, Mathf.Max(0f, trailing), inset, lift, 0f, out next)
+                ? null : "chained-no-footing";
+            return failure == null;
+        }
+
+        /// <summary>
+        /// Pairs a rear step with the offered one; leg -1 takes the rear leg the offered step leaves.
+        /// The paired rear targets are tried in order, each through prove, which returns null for
+        /// an accepted step and the failure otherwise. While prove runs the offered foot stands on
+        /// its landing, as it will when the rear step starts; finally puts the support back.
+        /// </summary>
+        private bool TryChainedPassageStep(PassageStep offered, int leg, Func<PassageStep, string> prove,
+            out (float trailing, PassageStep plan) rear, out string failure)
+        {
+            rear = default; failure = "chained-no-rear-leg";
+            if (leg < 0) leg = ChainedPassageLeg(offered);
+            if (leg < 0 || leg == offered.leg) return false;
+            var trailing = PassageTrailing(leg);
+            failure = "chained-rear-not-trailing";
+            if (trailing < 0.12f) return false;
+            failure = "chained-no-footing";
+            var hip = threeSupports[offered.leg]; var hipSole = threeSupportSoles[offered.leg];
+            threeSupports[offered.leg] = offered.to; threeSupportSoles[offered.leg] = offered.landingSole;
+            try
+            {
+                foreach (var shape in pairedRearTargets)
+                {
+                    if (!LinkedRearSwingTarget(leg, shape, out var step)) continue;
+                    failure = prove(step);
+                    if (failure == null) { rear = (trailing, step); return true; }
+                }
+                return false;
+            }
+            finally { threeSupports[offered.leg] = hip; threeSupportSoles[offered.leg] = hipSole; }
+        }
+
+        /// <summary>
+        /// Insets for the offered foot, the 0.06 m of the first combination first.
+        /// </summary>
+        private static float[] LinkedSupportInsets() => [0.06f, 0.075f, 0.045f, 0.09f, 0.035f];
+
+        /// <summary>
+        /// Lifts and yaws for the offered foot, the ones the paired rear targets use.
+        /// </summary>
+        private static (float lift, float yaw)[] LinkedSupportShapes() =>
+            [(0.06f, 0f), (0.06f, 12f), (0.12f, 12f), (0.12f, 0f), (0.08f, 0f)];
+
+        /// <summary>
+        /// Lateral retreats for a paired plan, in the order tried. As in the standalone search they
+        /// are offered to forecasts only, and only as far as the rear leg trails and the headroom
+        /// left allows (the budget is negative while the proofs cover the plan). A straight carry
+        /// always ends the list.
+        /// </summary>
+        private IEnumerable<float> LinkedSupportRetreats(float trailing, float budget)
+        {
+            if (passageSearchForecast)
+                foreach (var retreat in new[] { 0.028f, 0.020f })
+                    if (retreat <= trailing && retreat <= -budget) yield return retreat;
+            yield return 0f;
+        }
+
         private IEnumerable<PassageSupportPlan?> SearchLinkedSupportPair(int offeredLeg,
             bool firstCombinationOnly = false)
         {
@@ -433,7 +539,7 @@ namespace Obruchnik.Runtime
                 var budget = required;
                 foreach (var retreat in LinkedSupportRetreats(rear.trailing, budget))
                     yield return new PassageSupportPlan(offered, second.Value * LocomotionCadence.Seconds,
-                        rear.plan, retreat, offeredLeg, TimedCarryFraction: second.Value * LocomotionCadence.Stride / required);
+                        rear.plan, retreat, offeredLeg);
             }
         }
 
@@ -453,95 +559,6 @@ namespace Obruchnik.Runtime
             finally { threeSupports[changed.leg] = hip; threeSupportSoles[changed.leg] = hipSole; }
         });
 
-        private IEnumerable<PassageSupportPlan?> CheckPassageStep(PassageStep step, int carryTicks,
-            PassageProof proof, ThreePose start = null, PassageStep? plantedStep = null)
-        {
-            foreach (var yaw in FootYawCandidates())
-            {
-                string failure;
-                const float lift = 0f;
-                if (!ThreeProbe(() =>
-                {
-                    UsePassageSupportMask(step);
-                    CaptureThree(threeAccepted);
-                    if (start != null) CopyThree(threeAccepted, start);
-                    for (var tick = 1; tick <= carryTicks; tick++)
-                    {
-                        // The swing phase runs over 0.24 s regardless of step.Seconds. lift is 0,
-                        // so no vertical arc is added.
-                        var phase = LocomotionCadence.Seconds * tick;
-                        var phase_ = Mathf.Clamp01(phase / 0.24f);
-                        var arc = 4 * phase_ * (1 - phase_);
-                        var sole = Quaternion.Slerp(step.sole, step.landingSole,
-                            phase_ * phase_ * (3 - 2 * phase_)) *
-                            Quaternion.AngleAxis(yaw * Mathf.Sign(Rig.legs[step.leg].rest.x), Vector3.up);
-                        // Each tick the body root is assumed 0.06 m * phase further along the
-                        // axis, and the foot is grounded before the fit.
-                        if (!Ground(step.leg, Vector3.Lerp(step.from, step.to, phase_) + Vector3.up * (lift * arc * arc),
-                            sole, out var target, out _) || !ThreeFit(threeAccepted,
-                            transform.position + timedRearAxis * (0.06f * phase_), transform.rotation,
-                            target, threeLive, false, out var tickFailure, sole, 0))
-                        {
-                            failure = $"carry-fit:{tickFailure}";
-                            return false;
-                        }
-                        // Clearance covers all four legs, and the final tick is flagged.
-                        if (!ThreeClear(15, tick == carryTicks, out tickFailure, 15))
-                        {
-                            failure = $"carry-clearance:{tickFailure}";
-                            return false;
-                        }
-                        var expectedFoot = threeLive.legs[step.leg].foot;
-                        var expectedSole = threeLive.legs[step.leg].sole;
-                        // Under StableSole the solved foot must stay within 0.01 m and 15 degrees
-                        // of the grounded target.
-                        if (proof == PassageProof.StableSole && (
-                            (expectedFoot - target).sqrMagnitude > 0.01f * 0.01f ||
-                            Quaternion.Angle(expectedSole, sole) > 15f))
-                        {
-                            failure = $"carry-stability:{(expectedFoot - target).magnitude:0.###} {Quaternion.Angle(expectedSole, sole):0.#}";
-                            return false;
-                        }
-                        CopyThree(threeLive, threeAccepted);
-                    }
-                    failure = null; return true;
-                }))
-                    yield return null;
-                else
-                    yield return new PassageSupportPlan(step, step.Seconds, plantedStep, 0f, -1);
-            }
-        }
-
-        private IEnumerable<PassageSupportPlan?> CheckPassageCarry(PassageStep step, ThreePose landing,
-            int ticks, float lateral, PassageProof proof, PassageStep? plantedStep = null)
-        {
-            var carryYaws = proof == PassageProof.StableSole ? FootYawCandidates() : new[] { 0f };
-            foreach (var yaw in carryYaws)
-            {
-                string failure = null;
-                int accepted = 0;
-                var reach = Mathf.Abs(Vector3.Dot(step.to - step.from, timedRearAxis));
-                // Example: a reach of 0.2 m with a lateral of 0.04 m requires 0.184. The yielded
-                // fraction scales this by the share of ticks accepted.
-                var required = 0.82f * reach + 0.5f * Mathf.Abs(lateral);
-                var ok = ThreeProbe(() =>
-                {
-                    if (!ProveRearSwing(step, out failure))
-                        return false;
-                    if (landing != null)
-                        CaptureThree(landing);
-                    accepted = ProveRearCarryPrefix(step, ticks, out failure, lateral);
-                    return true;
-                });
-                if (!ok)
-                { LastFailure = $"three-leg:{failure}"; continue; }
-                // Zero accepted ticks means the very first carry tick failed.
-                if (accepted == 0)
-                { LastFailure = failure ?? "trailing-foot-clearance"; continue; }
-                yield return new PassageSupportPlan(step, accepted * LocomotionCadence.Seconds,
-                    plantedStep, 0f, -1, accepted * required / ticks);
-            }
-        }
 
         private bool ProveRearSwing(PassageStep step, out string failure)
         {

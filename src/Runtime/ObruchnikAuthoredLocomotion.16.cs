@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
-using Obruchnik.Locomotion;
 using Obruchnik.Technical;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -327,7 +327,7 @@ namespace Obruchnik.Runtime
                 (.44f, 0, .12f), (.44f, -.04f, .12f)];
         private static readonly (float Forward, float Lateral, float FromZ, float From)[] linkedRearSwingOptions =
             [(.14f, .08f, .12f, 0), (.08f, .08f, .06f, 12), (.14f, .08f, .06f, 12)];
-        private static readonly (float Forward, float Lateral, float Lift)[] forefootTargets =
+        private static readonly (float forward, float lateral, float lift)[] forefootTargets =
             [(.14f, .08f, .12f), (.2f, -.04f, .12f), (-.2f, 0, .06f)];
         private static readonly (float Forward, float Lateral, float Lift)[] settlingLandings =
         [(0, 0, 0), (.04f, .04f, 0), (.08f, .04f, 12), (0, .04f, 12), (-.04f, .04f, 0)];

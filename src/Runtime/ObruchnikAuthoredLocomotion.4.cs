@@ -408,7 +408,7 @@ namespace Obruchnik.Runtime
                 SeedTrajectoryLegs(trajectoryNative[edge]);
                 points[trajectoryLeg] = trajectoryTargets[edge];
                 soles[trajectoryLeg] = trajectorySole;
-                if (!FitPassagePose(out reason, validate: true, showComplete: true))
+                if (!FitPassagePose(out reason, exact: true, preferAuthoredPitch: true))
                     return false;
                 CaptureTrajectoryPose(trajectoryPositions[edge + 1],
                     trajectoryRotations[edge + 1]);
@@ -514,8 +514,8 @@ namespace Obruchnik.Runtime
                 // body cannot be the learned curve. A later probe may replace it only by
                 // spending an unused authored alternative for the same leg.
                 if (BodyAdaptiveSupportEnabled && !SupportedFixedCommandClear(
-                    trajectoryRoute * 0.02f, transform.rotation, out reason, postureCache:
-                    true, learn: false)) {
+                    trajectoryRoute * 0.02f, transform.rotation, out reason, trajectoryProbe:
+                    true, actualCommand: false)) {
                     reason = "trajectory-native-anchored:" + reason;
                     return false;
                 }

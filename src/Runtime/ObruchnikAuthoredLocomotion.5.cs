@@ -471,12 +471,12 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
             && BodyFollowing && NarrowMode && BodyAdaptiveSupportEnabled
             && !TerrainMode && !BodyThreeSupportOwns && !BodyTrajectoryAbortActive && trajectoryLeg < 0 && bodySwing.leg < 0 && !bodyRepairActive && bodyProgressTask == 0 && adaptiveReleaseLeg < 0
             && SemiFunc.IsMasterClientOrSingleplayer() && !bridge.poses.body.isKinematic
-            && bridge.poses.MovementCapsule && bridge.poses.State == Simple.Systems.StompyState.Idle
+            && bridge.poses.MovementCapsule && bridge.poses.State == PhysicalPoseState.Ready
             && !bridge.NativeHeld && bridge.NativeGrabberCount == 0;
         if (eligible && bridge.combat)
         {
             var control = bridge.combat.MotionControl;
-            eligible = control == CombatMotionControl.None || control == CombatMotionControl.ArmsOverGait;
+            eligible = control == CombatMotionControl.Navigation || control == CombatMotionControl.ArmsOverGait;
         }
         // Needs squared traversal length of at least RearStandingInset.
         return eligible && traversalDirection.sqrMagnitude >= RearStandingInset;

@@ -479,7 +479,7 @@ namespace Obruchnik.Runtime
         private bool SupportedSlideOwnerAvailable => BodyFollowing
             && NarrowMode && BodyAdaptiveSupportEnabled && !TerrainMode && !BodyThreeSupportOwns
             && !BodyTrajectoryHolding && !BodyTrajectoryAbortActive
-            && bodySwing.leg < 0 && !bodyRepairActive && bridge.poses.State == ObruchnikPoseState.Idle
+            && bodySwing.leg < 0 && !bodyRepairActive && bridge.poses.State == PhysicalPoseState.Ready
             && !bridge.NativeHeld && bridge.NativeGrabberCount == 0
             && (!bridge.combat || !bridge.combat.OwnsPose
                 && bridge.combat.MotionControl == CombatMotionControl.Navigation);

@@ -221,7 +221,7 @@ namespace Obruchnik.Runtime
             if (!clearanceMode) landing = LimitPassageFootWidth(leg, landing, rotation);
             return TryStageMovingFootTakeoff(
                 new BodySwing { leg = leg, to = landing }, out handled, out reason,
-                surfaceGrip: true);
+                gripOnly: true);
         }
         private int FindSurfaceGrips()
         {

@@ -21,7 +21,7 @@ internal bool BeginBodyThreeSupport(int task,Vector3 goal,int leg,out string rea
         reason="three-nonfinite-admission";
         return false;
     }
-    if(BodyThreeSupportOwns||!BodyFollowing||!NarrowMode||!BodyAdaptiveSupportEnabled||TerrainMode||bodySwing.leg>=0||trajectoryLeg>=0||bodyRepairActive||adaptiveReleaseLeg>=0||bridge.combat&&bridge.combat.MotionControl!=CharacterCombat.MotionState.Normal||bridge.NativeHeld||bridge.NativeGrabberCount>0||leg<0||leg>3)
+    if(BodyThreeSupportOwns||!BodyFollowing||!NarrowMode||!BodyAdaptiveSupportEnabled||TerrainMode||bodySwing.leg>=0||trajectoryLeg>=0||bodyRepairActive||adaptiveReleaseLeg>=0||bridge.combat&&bridge.combat.MotionControl!=CombatMotionControl.Navigation||bridge.NativeHeld||bridge.NativeGrabberCount>0||leg<0||leg>3)
     {
         reason="three-owner-unavailable";
         return false;
@@ -307,20 +307,20 @@ bool ThreeFit(ThreePose from,Vector3 root,Quaternion heading,Vector3 foot,ThreeP
     // Each fit counts against threeFitLimit.
     BodyThreeSupportFits++;
 
-    if(!FitPassagePose(out reason,retargetWholePassage:true,forceBakedSuffix:true)){reason="three-fit:"+reason;return false;}
+    if(!FitPassagePose(out reason,exact:true,preferAuthoredPitch:true)){reason="three-fit:"+reason;return false;}
     CaptureThree(to);
     if(!ThreeTransition(threeTemp,to,out reason,carry,finalSupportMask))
     {
-        // A second fit without the forced baked suffix is tried only in narrow mode for a moving
+        // A second fit without the preferred authored pitch is tried only in narrow mode for a moving
         // step, and only when the failure names the middle or lower support.
         if(clearanceMode||!NarrowMode||!movingProof&&!threeMovingTask||reason==null||!reason.Contains("_SupportMiddle")&&!reason.Contains("_SupportLower"))return false;
         ApplyThree(threeTemp,true);
-        if(!FitPassagePose(out reason,retargetWholePassage:true,forceBakedSuffix:false))return false;
+        if(!FitPassagePose(out reason,exact:true,preferAuthoredPitch:false))return false;
         CaptureThree(to);
         if(!ThreeTransition(threeTemp,to,out reason,carry,finalSupportMask))return false;
     }
     // The fitted foot must land within about 0.001 of its target.
-    var live=TrajectoryLiveFoot(threeLeg);if((live.GetColumn(3)-foot).sqrMagnitude>1.0000001e-6f){reason="three-foot-target";return false;}
+    var live=TrajectoryLiveFoot(threeLeg);if(((Vector3)live.GetColumn(3)-foot).sqrMagnitude>1.0000001e-6f){reason="three-foot-target";return false;}
     return true;
 }
 }

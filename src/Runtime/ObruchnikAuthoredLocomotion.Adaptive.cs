@@ -47,15 +47,15 @@ public sealed partial class ObruchnikAuthoredLocomotion
                 return takeoffStaged;
             }
         }
-        bool posed = built && FitPassagePose(out reason, useAdaptiveNativeRepairSource: true,
-            useAdaptiveSourceOwnership: true);
+        bool posed = built && FitPassagePose(out reason, exact: true,
+            preferAuthoredPitch: true);
         // Read after FitPassagePose so that fittedFoot and fittedQ1 show the fitted pose. This
         // only runs while diagnostics are being recorded.
         var attempts = adaptiveContinuityAttempts == null
             ? null
             : ReadAdaptiveContinuityLegs(map, built, posed);
         bool transitionClear = posed && BodySupportTransitionClear(out reason,
-            adaptiveUseSourceOwnership: true);
+            adaptiveFit: true);
         // A failed build does not mark an anchored-fit rejection; only a built pose that fails the
         // transition does.
         if (built && !transitionClear)

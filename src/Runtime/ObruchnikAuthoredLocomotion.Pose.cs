@@ -26,7 +26,7 @@ public sealed partial class ObruchnikAuthoredLocomotion
         }
         // The && binds tighter than ||, so the combat clause needs a live combat component whose
         // motion control is FullBody.
-        if (bridge.poses.State != ObruchnikPoseDriver.PoseState.Idle || bridge.Dead || bridge.combat && bridge.combat.MotionControl == CombatMotionControl.FullBody)
+        if (bridge.poses.State != PhysicalPoseState.Ready || bridge.Dead || bridge.combat && bridge.combat.MotionControl == CombatMotionControl.FullBody)
         {
             SuspendBodyFootSource();
             return true;

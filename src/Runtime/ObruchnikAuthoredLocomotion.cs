@@ -370,9 +370,9 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
         // Shallow leg contact is allowed only while body-following in narrow, non-terrain mode,
         // with no runtime pose active, nothing holding or grabbing the body, and combat either
         // absent or leaving motion free.
-        if (!BodyFollowing || !NarrowMode || TerrainMode || bridge.poses.State != RuntimePoseState.Inactive ||
+        if (!BodyFollowing || !NarrowMode || TerrainMode || bridge.poses.State != PhysicalPoseState.Ready ||
             bridge.NativeHeld || bridge.NativeGrabberCount != 0) return false;
-        if (bridge.combat != null && bridge.combat.MotionControl != NativeMonsterMotionControl.Free) return false;
+        if (bridge.combat != null && bridge.combat.MotionControl != CombatMotionControl.Navigation) return false;
         // The obstacle must also be a stable passage part with no rigidbody, and its top must rise
         // more than 0.12 above the root.
         return StablePassageObstacle(obstacle) && obstacle.attachedRigidbody == null &&

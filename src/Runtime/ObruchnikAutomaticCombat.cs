@@ -93,10 +93,10 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 
 	/// <summary>
 	/// Only the master client or singleplayer counts as ready. On other peers FixedUpdate cancels
-	/// any owned attempt with an Authority reason.
+	/// any owned attempt with an Obstruction reason.
 	/// </summary>
 	bool NativeReady => bridge && bridge.isActiveAndEnabled && bridge.Initialized
-		&& !bridge.Dead && bridge.poses.State == Obruchnik.Technical.PhysicalPoseState.Active
+		&& !bridge.Dead && bridge.poses.State == Obruchnik.Technical.PhysicalPoseState.Ready
 		&& navigation && navigation.isActiveAndEnabled && navigation.Initialized
 		&& locomotion && locomotion.isActiveAndEnabled && locomotion.Initialized
 		&& SemiFunc.IsMasterClientOrSingleplayer()
@@ -184,10 +184,10 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 			Cancel(CombatCancel.Despawn, "native-disabled");
 		else {
 			var state = bridge.poses.State;
-			var limited = state != Obruchnik.Technical.PhysicalPoseState.Active || bridge.enemy.IsStunned();
+			var limited = state != Obruchnik.Technical.PhysicalPoseState.Ready || bridge.enemy.IsStunned();
 			var retreating = bridge.NativeHeld || state == Obruchnik.Technical.PhysicalPoseState.Held;
 			var frozen = bridge.enemy.FreezeTimer > 0f;
-			var reason = retreating ? CombatCancel.Held : frozen ? CombatCancel.Freeze
+			var reason = retreating ? CombatCancel.Grab : frozen ? CombatCancel.Freeze
 				: limited ? CombatCancel.Stun : CombatCancel.Requested;
 			Cancel(reason, "native-" + reason);
 		}
@@ -271,7 +271,7 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 		}
 		capturedVolume = false;
 		if (wasOwned && bridge && bridge.isActiveAndEnabled && bridge.poses && bridge.poses.reactions
-			&& bridge.poses.State == Obruchnik.Technical.PhysicalPoseState.Active && !bridge.Dead) {
+			&& bridge.poses.State == Obruchnik.Technical.PhysicalPoseState.Ready && !bridge.Dead) {
 			bridge.poses.reactions.WeaponState(true, false, Time.timeAsDouble);
 		}
 		// A released reel still owns real footing until it lands. Existing navigation also reserves
@@ -442,7 +442,7 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 				// which also clears building.
 				prepared.Add(phase, building);
 			}
-			if (building.State == CombatPreparation.Optimizing) building.Step(8, 64);
+			if (building.State == CombatPreparation.Preparing) building.Step(8, 64);
 			else if (building.State is CombatPreparation.Prepared or CombatPreparation.Previewing) building.PreviewWorld(8, 64);
 			MaximumPreparationCallMilliseconds = Math.Max(MaximumPreparationCallMilliseconds, building.MaximumCallMilliseconds);
 			if (building.State == CombatPreparation.Rejected) {
@@ -498,7 +498,7 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 		// A non-authoritative ownership flip is a safe-return obstruction, not an automatic park.
 		if (!NativeReady) {
 			if (OwnsPose || braking) Cancel(SemiFunc.IsMasterClientOrSingleplayer()
-				? CombatCancel.Stun : CombatCancel.Authority, "native-not-ready"); return;
+				? CombatCancel.Stun : CombatCancel.Obstruction, "native-not-ready"); return;
 		}
 		double now = Time.timeAsDouble;
 		// While a standing or door strike runs, Advance is skipped because PresentGaitAttack
@@ -919,6 +919,10 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 
 	private static Newtonsoft.Json.Linq.JArray ReturnPoint(Vector3 value)
 		=> new(value.x, value.y, value.z);
+	private static Newtonsoft.Json.Linq.JObject ReturnPose(ObruchnikRigidPose value) => new() {
+		["position"] = ReturnPoint(value.Position), ["scale"] = ReturnPoint(value.Scale),
+		["rotation"] = new Newtonsoft.Json.Linq.JArray(value.Rotation.x, value.Rotation.y, value.Rotation.z, value.Rotation.w)
+	};
 	private static Newtonsoft.Json.Linq.JObject ReturnSweepResult(ObruchnikSweepResult result) => new() {
 		["kind"] = result.Kind.ToString(), ["reason"] = result.UncertainReason,
 		["queries"] = result.Queries, ["fraction"] = result.Fraction,
@@ -1149,7 +1153,7 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 			// Opening standing authority freezes gait between complete slots, clears lasting
 			// priority, and gives this sheet the same predictor wind-up start as native value 1.
 			standingStrike = new(this, bridge, bank, Cycle, lowTarget
-				? CombatPoseVariant.Low : CombatPoseVariant.High);
+				? CombatPoseVariant.Low : CombatPoseVariant.HighPlayer);
 		} catch (Exception error) {
 			Cancel(CombatCancel.Requested, "standing-setup: " + error.Message);
 			return;
@@ -1235,7 +1239,7 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 		// Two-thrust low sheets may face a real lower-state transition during windup. Opacity stays
 		// controlled by the native body visibility; centralized player-prefer claims stay withheld.
 		if (phase is CombatPhase.Prepare or CombatPhase.Warn
-			&& Alive(target) && standingStrike.PlayerVariant == CombatPoseVariant.High
+			&& Alive(target) && standingStrike.PlayerVariant == CombatPoseVariant.HighPlayer
 			&& ObruchnikDamageBoundary.IsCrouching(target)) {
 			standingStrike.EnterLowStrike();
 			Cycle.LowSecondThrust = true;
@@ -1672,7 +1676,7 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 			// A committed overlay may have been interrupted between fixed physics steps. Start from
 			// the same exact gait presentation instead of blending from an arbitrary intermediate.
 			bool restorePose = actor && actor.poses
-				&& actor.poses.State == Obruchnik.Technical.PhysicalPoseState.Active && !actor.NativeHeld;
+				&& actor.poses.State == Obruchnik.Technical.PhysicalPoseState.Ready && !actor.NativeHeld;
 			// Bones are put back only while the physical pose is Active and not natively held.
 			// Exclude layers are restored either way.
 			left.RestoreGaitOverlay(restorePose);

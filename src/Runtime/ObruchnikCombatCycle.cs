@@ -203,7 +203,7 @@ public sealed class ObruchnikCombatCycle
         // Suppressed are left as they are.
         if (!input.Authority) { if (Running || Phase == CombatPhase.SafeReturn)
             Cancel(CombatCancel.AuthorityLost, now); return; }
-        if (Phase == CombatPhase.None || Phase == CombatPhase.Idle
+        if (Phase == CombatPhase.Inactive || Phase == CombatPhase.Idle
             || Phase == CombatPhase.Suppressed) return;
         if (input.Interruption != CombatCancel.None) { Cancel(input.Interruption, now); return; }
         if (!input.Ready) { Cancel(CombatCancel.Stun, now); return; }
@@ -278,15 +278,15 @@ public sealed class ObruchnikCombatCycle
     public bool Cancel(CombatCancel reason, double now)
     {
         if (reason == CombatCancel.None || !Time(now)) return false;
-        // Death, despawn and level change go to None. Suppressing reasons go to Suppressed, and
+        // Death, despawn and level change go to Inactive. Suppressing reasons go to Suppressed, and
         // all other reasons go to SafeReturn. Life-ending and suppressing reasons apply even when
         // idle.
         bool life = reason is CombatCancel.Death or CombatCancel.Despawn or CombatCancel.LevelChange;
         bool suppress = reason is CombatCancel.Stun or CombatCancel.Grab or CombatCancel.Freeze or CombatCancel.AuthorityLost;
-        if (Phase == CombatPhase.None || !Running && Phase != CombatPhase.SafeReturn
+        if (Phase == CombatPhase.Inactive || !Running && Phase != CombatPhase.SafeReturn
             && Phase != CombatPhase.Suppressed && !life && !suppress) return false;
         cancelled = true; LastCancellation = reason;
-        CombatPhase next = life ? CombatPhase.None : suppress ? CombatPhase.Suppressed : CombatPhase.SafeReturn;
+        CombatPhase next = life ? CombatPhase.Inactive : suppress ? CombatPhase.Suppressed : CombatPhase.SafeReturn;
         // The reason is still recorded when the phase is unchanged, but Changed is not raised
         // again.
         if (Phase != next) Enter(next, now);

@@ -42,6 +42,12 @@ public sealed class ObruchnikCombatPoseBank{
  /// floats before allocating. Bytes left after the values make the file invalid.
  /// </summary>
  public static ObruchnikCombatPoseBank Load(string path=null){if(path==null)path=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(ObruchnikCombatPoseBank).Assembly.Location),"Obruchnik.combatposes");using(var f=File.OpenRead(path))using(var z=new GZipStream(f,CompressionMode.Decompress))using(var r=new BinaryReader(z,Encoding.UTF8)){foreach(var b in Magic)if(r.ReadByte()!=b)throw new InvalidDataException("Combat pose bank format invalid");int bones=r.ReadInt32();int frames=r.ReadInt32();if(bones<1||bones>512||frames<2||frames>100000||(long)bones*frames*7>30000000)throw new InvalidDataException("Combat pose bank dimensions invalid");var p=new string[bones];var s=new Vector3[bones];for(int b=0;b<bones;b++){p[b]=r.ReadString();s[b]=new Vector3(r.ReadSingle(),r.ReadSingle(),r.ReadSingle());}var t=new float[frames];for(int f2=0;f2<frames;f2++)t[f2]=r.ReadSingle();var v=new float[bones*frames*7];for(int i=0;i<v.Length;i++)v[i]=r.ReadSingle();if(r.Read()!=-1)throw new InvalidDataException("Combat pose bank trailing data");return new ObruchnikCombatPoseBank(p,s,t,v);}}
+ static ObruchnikCombatPoseBank packaged;
+ /// <summary>
+ /// The bank shipped beside the assembly, loaded on first use and kept. A load that throws keeps
+ /// nothing, so the next read tries the file again.
+ /// </summary>
+ public static ObruchnikCombatPoseBank Packaged{get{return packaged??=Load();}}
 }
 public readonly struct CombatPoseKey{public readonly float Fraction;public readonly Func<bool> Stage;public CombatPoseKey(float fraction,Func<bool>stage){Fraction=fraction;Stage=stage;}}
 public sealed class ObruchnikCombatPoseTransaction:IDisposable{
@@ -59,10 +65,10 @@ public sealed class ObruchnikCombatPoseTransaction:IDisposable{
  /// <summary>
  /// Only the master or single player acts, within the same stamp, while running or on safe return.
  /// </summary>
- bool Ready{get{return!disposed&&bridge&&bridge.gameObject.activeInHierarchy&&bridge.Initialized&&!bridge.Dead&&bridge.poses.State==BellState.Physical&&SemiFunc.IsMasterClientOrSingleplayer()&&stamp.Equals(cycle.Stamp)&&(cycle.Running||cycle.Phase==CombatPhase.SafeReturn)&&GameDirector.instance&&GameDirector.instance.currentState==GameDirector.gameState.Main;}}
+ bool Ready{get{return!disposed&&bridge&&bridge.gameObject.activeInHierarchy&&bridge.Initialized&&!bridge.Dead&&bridge.poses.State==Technical.PhysicalPoseState.Ready&&SemiFunc.IsMasterClientOrSingleplayer()&&stamp.Equals(cycle.Stamp)&&(cycle.Running||cycle.Phase==CombatPhase.SafeReturn)&&GameDirector.instance&&GameDirector.instance.currentState==GameDirector.gameState.Main;}}
  void Save(){for(int i=0;i<transforms.Length;i++){positions[i]=transforms[i].localPosition;rotations[i]=transforms[i].localRotation;scales[i]=transforms[i].localScale;}Array.Copy(bridge.poses.rig.source.NativeWorld,native,native.Length);}
  public string LastFailure{get;private set;}public int Commits{get;private set;}public int Rollbacks{get;private set;}
- public int DamageRequests{get{return damage.Applied;}}public int RequestedDamage{get{return damage.RequestedDamage;}}public int TumbleRequests{get{return damage.TumbleRequests;}}
+ public int DamageRequests{get{return damage.DamageRequests;}}public int RequestedDamage{get{return damage.RequestedDamage;}}public int TumbleRequests{get{return damage.TumbleRequests;}}
  /// <summary>
  /// Physics is synced so that later queries see the restored pose. Destroyed transforms are
  /// skipped.
@@ -73,6 +79,14 @@ public sealed class ObruchnikCombatPoseTransaction:IDisposable{
  /// Accepts the current pose as the new baseline only if it passes a static SafeReturn check.
  /// </summary>
  public bool TryRebaseAfterChange(){if(!Ready)return false;var skin=bridge.poses.walker.guard;var frame=ObruchnikMotionFrame.Capture(skin);var worldFrame=ObruchnikWorldFrame.Capture(skin,bridge.poses.body);if(!guard.Check(frame,frame,worldFrame,worldFrame,CombatPhase.SafeReturn,20000,null)){LastFailure=guard.LastFailure;return false;}accepted=frame;world=worldFrame;sampleTime=Time.timeAsDouble;awaitFixed=-1;return true;}
+ /// <summary>
+ /// After a changed-world-shape refusal while damage is not armed (outside an armed phase or past
+ /// its window, as TryCommitPath judges it), keeps the committed pose and takes the current world
+ /// as the new baseline, but only if that pose is clear in it under a static SafeReturn check.
+ /// </summary>
+ public bool TryRebaseUnarmedWorld(){if(!Ready||cycle.DamageArmed&&Time.timeAsDouble<=cycle.PhaseStarted+cycle.Duration)return false;var worldFrame=ObruchnikWorldFrame.Capture(bridge.poses.walker.guard,bridge.poses.body);if(!guard.Check(accepted,accepted,worldFrame,worldFrame,CombatPhase.SafeReturn,20000,null)){LastFailure=guard.LastFailure;return false;}world=worldFrame;return true;}
+ /// <summary>The guard's trace of its last failed sweep, from a commit or a rebase.</summary>
+ internal ObruchnikMotionGuard.SweepFailureTrace? LastSweepFailure{get{return guard.LastSweepFailure;}}
  public CombatPoseCommit TryCommit(CombatPhase expectedPhase,double now,Func<bool>stagePose){return TryCommitPath(expectedPhase,now,new[]{new CombatPoseKey(1,stagePose)});}
  public CombatPoseCommit TryCommitPath(CombatPhase expectedPhase,double now,IReadOnlyList<CombatPoseKey>path){
   // now may not precede the last accepted sample or run more than 1 ms ahead of the current clock.

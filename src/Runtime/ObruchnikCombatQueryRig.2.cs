@@ -37,39 +37,6 @@ namespace Obruchnik.Runtime
         public bool Warm => warm == warmShapes.Length;
         public int WarmedShapes => warm;
         public bool Valid => InvalidReason == null;
-        public string InvalidReason
-        {
-            get
-            {
-                // Checks run from cheapest to most specific and return the first failure; null
-                // means the copy still matches the live creature.
-                if (disposed || !Root) return "query-disposed";
-                if (!Actor || !Actor.Initialized || Actor.Dead || !Actor.gameObject.activeInHierarchy || Actor.poses.State != IPosePipeline.Mode.Pose) return "actor-not-ready";
-                if (!Root.transform.position.Equals(anchor)) return "query-anchor-position";
-                var queryRotation = Root.transform.rotation;
-                // q and -q give the same rotation, so the distance to the stored heading is taken
-                // against both signs and the smaller one is tested.
-                if (Mathf.Min(new Vector4(queryRotation.x - heading.x, queryRotation.y - heading.y, queryRotation.z - heading.z, queryRotation.w - heading.w).magnitude,
-                        new Vector4(queryRotation.x + heading.x, queryRotation.y + heading.y, queryRotation.z + heading.z, queryRotation.w + heading.w).magnitude) > 0.000001f)
-                    return "query-anchor-rotation";
-                // The live scale is compared with a squared tolerance of 1e-12, which is a length
-                // difference of about 1e-6.
-                if (!Root.transform.localScale.Equals(anchorScale) || (Actor.transform.lossyScale - anchorScale).sqrMagnitude > 0.000000000001f) return "query-anchor-scale";
-                for (int i = 0; i < Bones.Length; i++)
-                    if (!Bones[i] || !Live(Bones[i]) || (Bones[i].localScale - boneScales[i]).sqrMagnitude > 0.000000000001f || (Live(Bones[i]).localScale - boneScales[i]).sqrMagnitude > 0.000000000001f)
-                        return "query-bone-scale:" + i;
-                for (int i = 0; i < warmShapes.Length; i++)
-                {
-                    if (!warmShapes[i] || !originalShapes[i]) return "query-missing-shape:" + i;
-                    if (!originalShapes[i].enabled || !originalShapes[i].gameObject.activeInHierarchy) return "source-inactive-shape:" + originalShapes[i].name;
-                    // The signature is compared on both the source shape and the copy, so a change
-                    // on either side invalidates the rig.
-                    if (ObruchnikWorldFrame.Signature(originalShapes[i]) != shapeIds[i] || ObruchnikWorldFrame.Signature(warmShapes[i]) != shapeIds[i])
-                        return "query-shape-signature:" + originalShapes[i].name + ":" + originalShapes[i].convex + "/" + warmShapes[i].convex + ":" + originalShapes[i].cookingOptions + "/" + warmShapes[i].cookingOptions;
-                }
-                return null;
-            }
-        }
 
         public bool PlacementMatches
         {

@@ -220,6 +220,78 @@ public sealed partial class ObruchnikContactSweep : System.IDisposable {
         var bounds = target.bounds;
         return Vector3.Distance(target.transform.position, bounds.center) + bounds.extents.magnitude;
     }
+    /// <summary>
+    /// The lowest projection of the target at the pose on a unit axis. A proxied hull uses its
+    /// vertices; boxes, spheres and capsules are exact, scaled as the engine scales them. Any other
+    /// collider uses its posed bounds, which enclose it, so a gap found against them still holds.
+    /// Example: a unit box at x = 3 turned 45° about y gives 3 - 0.707 on the x axis.
+    /// </summary>
+    float TargetMinimum(TargetShape target, ObruchnikRigidPose pose, Vector3 axis) {
+        if (target.Convex != null) return Support(target.Convex, pose, axis, false);
+        var scale = new Vector3(Mathf.Abs(pose.Scale.x), Mathf.Abs(pose.Scale.y), Mathf.Abs(pose.Scale.z));
+        if (target.Original is BoxCollider box) {
+            var half = Vector3.Scale(box.size, scale) * .5f;
+            return Vector3.Dot(pose.Position + pose.Rotation * Vector3.Scale(box.center, pose.Scale), axis) -
+                   Mathf.Abs(Vector3.Dot(pose.Rotation * Vector3.right, axis)) * half.x -
+                   Mathf.Abs(Vector3.Dot(pose.Rotation * Vector3.up, axis)) * half.y -
+                   Mathf.Abs(Vector3.Dot(pose.Rotation * Vector3.forward, axis)) * half.z;
+        }
+        if (target.Original is SphereCollider sphere)
+            return Vector3.Dot(pose.Position + pose.Rotation * Vector3.Scale(sphere.center, pose.Scale), axis) -
+                   sphere.radius * Mathf.Max(scale.x, Mathf.Max(scale.y, scale.z));
+        if (target.Original is CapsuleCollider capsule) {
+            CapsuleAxis(capsule, pose, out var from, out var to, out var radius);
+            return Mathf.Min(Vector3.Dot(from, axis), Vector3.Dot(to, axis)) - radius;
+        }
+        var bounds = TargetBounds(target, pose);
+        return Vector3.Dot(bounds.center, axis) -
+               Vector3.Dot(bounds.extents, new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z)));
+    }
+    /// <summary>
+    /// The ends of the capsule's inner segment and its radius at the pose. The radius scales by
+    /// the larger cross scale and the height by the axis scale; the segment is the height less
+    /// both caps, and never negative, so a height of 2 and radius .5 give ends .5 from the centre.
+    /// </summary>
+    static void CapsuleAxis(CapsuleCollider capsule, ObruchnikRigidPose pose, out Vector3 from, out Vector3 to,
+                            out float radius) {
+        var scale = new Vector3(Mathf.Abs(pose.Scale.x), Mathf.Abs(pose.Scale.y), Mathf.Abs(pose.Scale.z));
+        var d = capsule.direction;
+        radius = capsule.radius * Mathf.Max(scale[(d + 1) % 3], scale[(d + 2) % 3]);
+        var half = pose.Rotation * (d == 0 ? Vector3.right : d == 1 ? Vector3.up : Vector3.forward) *
+                   Mathf.Max(0f, capsule.height * scale[d] * .5f - radius);
+        var center = pose.Position + pose.Rotation * Vector3.Scale(capsule.center, pose.Scale);
+        from = center - half;
+        to = center + half;
+    }
+    static Vector3 OnSegment(Vector3 from, Vector3 to, Vector3 point) {
+        var along = to - from;
+        var length = along.sqrMagnitude;
+        return length < 1e-18f ? from : from + along * Mathf.Clamp01(Vector3.Dot(point - from, along) / length);
+    }
+    /// <summary>
+    /// Alternates between the query shape, placed at position and rotation, and the capsule's inner
+    /// segment at the pose, starting from the segment point nearest position. onShape is the
+    /// shape's point nearest the segment and onAxis the segment's point nearest onShape, so
+    /// onAxis - onShape points from the shape towards the capsule, and onShape lies inside the
+    /// capsule once the two touch. Each round costs one query; at most 16 rounds run, ending once
+    /// the segment point stops moving. False when the budget leaves no query.
+    /// </summary>
+    bool ClosestToCapsuleAxis(CapsuleCollider capsule, ObruchnikRigidPose pose, Collider query, Vector3 position,
+                              Quaternion rotation, out Vector3 onShape, out Vector3 onAxis) {
+        CapsuleAxis(capsule, pose, out var from, out var to, out _);
+        onShape = position;
+        onAxis = OnSegment(from, to, position);
+        if (queries >= budget) return false;
+        for (var i = 0; i < 16 && queries < budget; i++) {
+            queries++;
+            onShape = Physics.ClosestPoint(onAxis, query, position, rotation);
+            var next = OnSegment(from, to, onShape);
+            var moved = (next - onAxis).sqrMagnitude;
+            onAxis = next;
+            if (moved < 1e-14f) break;
+        }
+        return true;
+    }
     bool Penetrates(Collider a, Vector3 p, Quaternion q, TargetShape target,
                     ObruchnikRigidPose pose, out float depth) {
         var b = target.At(pose, out var position);

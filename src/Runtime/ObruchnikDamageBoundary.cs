@@ -196,7 +196,7 @@ namespace Obruchnik.Runtime {
             if (!source || Array.IndexOf(bridge.poses.walker.guard.skin, source) < 0) {
                 return false;
             }
-            if (kind == CombatHitPhase.LowerHit) {
+            if (kind == CombatHitPhase.LoweringContact) {
                 return cycle.Phase == CombatPhase.Lower && ObruchnikCombatPartDomain.LoweringBody(source.name);
             }
             bool main = ObruchnikCombatPartDomain.MainSpike(source.name, cycle.Phase);
@@ -253,7 +253,7 @@ namespace Obruchnik.Runtime {
                 return Reject("authority-or-disposed");
             }
             if (!bridge || !bridge.gameObject.activeInHierarchy || !bridge.Initialized ||
-                bridge.Dead || bridge.poses.State != ObruchnikState.Reveal ||
+                bridge.Dead || bridge.poses.State != Obruchnik.Technical.PhysicalPoseState.Ready ||
                 !GameDirector.instance || GameDirector.instance.currentState != GameDirector.gameState.Main) {
                 return Reject("lifecycle");
             }
@@ -279,14 +279,14 @@ namespace Obruchnik.Runtime {
                 return Reject("source-scale");
             }
             // A lower hit needs the source to move down by more than 1e-6.
-            if (kind == CombatHitPhase.LowerHit && to.Position.y >= from.Position.y - 1e-6f) {
+            if (kind == CombatHitPhase.LoweringContact && to.Position.y >= from.Position.y - 1e-6f) {
                 return Reject("not-lowering");
             }
             PlayerAvatar player = Player(target);
             if (!player || !player.playerHealth || dead(player) || disabled(player)) {
                 return Reject("player-body-or-life");
             }
-            if (kind == CombatHitPhase.LowerHit && cycle.Intent.DropOnly &&
+            if (kind == CombatHitPhase.LoweringContact && cycle.Intent.DropOnly &&
                 CrouchedInShelter(
                     bridge.poses.walker.guard.protectedVolume, player)) {
                 return Reject("crouched-in-shelter");
@@ -361,7 +361,7 @@ namespace Obruchnik.Runtime {
             ResetStandingStrike();
             if (disposed || !SemiFunc.IsMasterClientOrSingleplayer() || !bridge ||
                 !bridge.Initialized ||
-                bridge.Dead || bridge.poses.State != ObruchnikState.Reveal ||
+                bridge.Dead || bridge.poses.State != Obruchnik.Technical.PhysicalPoseState.Ready ||
                 !GameDirector.instance || GameDirector.instance.currentState != GameDirector.gameState.Main ||
                 cycle.Intent.Low || !cycle.DamageArmed || !spike || !spike.enabled ||
                 !Source(spike, CombatHitPhase.ThrustHit) ||
@@ -455,7 +455,7 @@ namespace Obruchnik.Runtime {
                 if (tumble) {
                     tumble.TumbleRequest(true, false);
                     tumble.TumbleOverrideTime(hit.TumbleSeconds);
-                    if (hit.Kind == CombatHitPhase.LowerHit) {
+                    if (hit.Kind == CombatHitPhase.LoweringContact) {
                         ObruchnikPlayerContactGrace.Begin(bridge, actualContact, tumble);
                     }
 

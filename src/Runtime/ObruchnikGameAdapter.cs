@@ -330,7 +330,7 @@ public sealed class ObruchnikGameAdapter : MonoBehaviour
             navigation.PlayerBumpKeepsFooting);
         var physicalState=poses.State;
         // Keep the stun weight applied while stunned, fallen or recovering.
-        if(!Dead && physicalState is>=PhysicalPoseState.StunEnter and<=PhysicalPoseState.Recover)
+        if(!Dead && physicalState is>=PhysicalPoseState.StunEnter and<=PhysicalPoseState.GetUp)
             grab.OverrideMass(grab.massOriginal*StunMassMultiplier,.1f);
         bool held=readHeld(nativeBody);
         bool frozen=enemy.FreezeTimer>0;
@@ -344,7 +344,7 @@ public sealed class ObruchnikGameAdapter : MonoBehaviour
         // Stuck monitoring runs after the pose and recovery updates above.
         if(CheckStuck(held, frozen))return;
         nativeBody.WarpDisable(.2f);
-        if(poses.State!=PhysicalPoseState.Stand)StopNativeFollow();
+        if(poses.State!=PhysicalPoseState.Ready)StopNativeFollow();
         if(poses.body.isKinematic)nativeBody.DeactivateCustomGravity(.1f);
     }
     private bool CheckStuck(bool held, bool frozen)
@@ -372,7 +372,7 @@ public sealed class ObruchnikGameAdapter : MonoBehaviour
             }
             return DespawnStuck("unsupported fall");
         }
-        Vector3 p=poses.body.position;AiPoint tile=new(p.x,p.y,p.z);routeRecoveryBudget.Observe(tile);bool downed=poses.State!=PhysicalPoseState.Stand;
+        Vector3 p=poses.body.position;AiPoint tile=new(p.x,p.y,p.z);routeRecoveryBudget.Observe(tile);bool downed=poses.State!=PhysicalPoseState.Ready;
         // Standing compares only horizontal movement; downed compares full 3D movement, so a body
         // sliding or sinking still counts as moving.
         Vector3 movement=p-stuckAnchor;if(!downed)movement.y=0;
@@ -507,7 +507,7 @@ public sealed class ObruchnikGameAdapter : MonoBehaviour
     internal void ConfirmPlayerKill(PlayerAvatar player)
     {
         if(fixtureMode || !ReceivesPhysicsDamage || !isActiveAndEnabled ||
-            !poses.reactions.isActiveAndEnabled || poses.State != PhysicalPoseState.Stand)return;
+            !poses.reactions.isActiveAndEnabled || poses.State != PhysicalPoseState.Ready)return;
         var reactions = poses.reactions.Controller;
         reactions.ConfirmKill(new KillConfirmation
         {
@@ -545,8 +545,8 @@ public sealed class ObruchnikGameAdapter : MonoBehaviour
         // A kinematic body takes no heavy-impact damage.
         if(!ReceivesPhysicsDamage || poses.body.isKinematic)return;
         var current = poses.State;
-        // The range relies on the enum order from StunEnter to Downed.
-        if(current is >= PhysicalPoseState.StunEnter and <= PhysicalPoseState.Downed &&
+        // The range relies on the enum order from StunEnter to Land.
+        if(current is >= PhysicalPoseState.StunEnter and <= PhysicalPoseState.Land &&
            !enemy.IsStunned())
         {
             // Extend the non-stun hurt timer for this one impact, then
@@ -636,7 +636,7 @@ public sealed class ObruchnikGameAdapter : MonoBehaviour
             ObruchnikDiagnostics.Event(this,"physical-state",new JObject
             {["state"]=state.ToString(),["blockReason"]=poses.BlockReason});
         // Every pose other than Stand drops the bump guard and cancels combat.
-        if(state==PhysicalPoseState.Stand)return;
+        if(state==PhysicalPoseState.Ready)return;
         SetBumpFallGuard(false);
         CancelCombat?.Invoke();
         if(!fixtureMode && LocalAuthority &&
@@ -665,7 +665,7 @@ public sealed class ObruchnikGameAdapter : MonoBehaviour
     }
     public bool SampleLocomotion(string state,float normalized)
     {
-        if(!Initialized || Dead || poses.State!=PhysicalPoseState.Stand)return false;
+        if(!Initialized || Dead || poses.State!=PhysicalPoseState.Ready)return false;
         if(state!="Idle" && state!="Walk" && state!="Chase")return false;
         // Update(0) applies the sampled pose now without advancing animation time.
         poses.animator.SetLayerWeight(1,1);poses.animator.Play(state,1,normalized);poses.animator.Update(0);

@@ -474,6 +474,14 @@ namespace Obruchnik.Runtime
             public readonly Bounds Bounds;
             public readonly bool Moving;
             public readonly PlayerAvatar Player;
+            /// <summary>
+            /// Moving means the two poses differ at all. The player is looked up once, here.
+            /// </summary>
+            public WorldMotion(Collider collider, ObruchnikWorldFrame.Entry from, ObruchnikWorldFrame.Entry to, Bounds bounds)
+            {
+                Collider = collider; From = from; To = to; Bounds = bounds; Player = ObruchnikDamageBoundary.Player(collider);
+                Moving = !from.Pose.Position.Equals(to.Pose.Position) || !from.Pose.Rotation.Equals(to.Pose.Rotation) || !from.Pose.Scale.Equals(to.Pose.Scale);
+            }
         }
     }
 

@@ -5,6 +5,15 @@ namespace Obruchnik.Runtime;
 /// </summary>
 public enum MindState {Idle,Roam,Investigate,Chase,Search,Leave,Suspended,Dead}
 public enum ObruchnikSweepKind {Clear,Contact,Uncertain}
+/// <summary>
+/// Whether a path to a target was queried, and what it answered.
+/// </summary>
+public enum AiRouteStatus {NotChecked,Reachable,Unreachable}
+/// <summary>
+/// Who moves the body while combat runs. Navigation keeps the gait; FullBody and BrakeForDrop are 1
+/// and 2, which the navigation adapter matches as one range.
+/// </summary>
+public enum CombatMotionControl {Navigation,FullBody,BrakeForDrop,ArmsOverGait,StopWithGait,FaceTarget,FaceMovementWindup,StrikeFixedPose,AfterAttackDelay}
 
 /// <summary>
 /// What the behaviour logic sees of one target on each update.
@@ -17,6 +26,7 @@ public struct AiObservation
     public bool reachable;
     public bool grabProvoked;
     public AiPoint position;
+    public AiRouteStatus route;
 }
 
 /// <summary>

@@ -7,7 +7,6 @@ namespace Obruchnik.Runtime;
 
 public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
 {
-    public EnemyNavMeshAgent nativeNavigation;
 
     bool TryFollowDetour(Vector3 root, double now, out Vector3 direction, bool bodyOnly = false)
     {
@@ -66,7 +65,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
         // must be directly walkable.
         if (!NavPoint(end, out Vector3 destination) || NavMesh.Raycast(agent.nextPosition, destination, out _, Query)) return false;
         if (!(bodyOnly
-            ? CapsuleCorridorClear(direction, distance, out _, separate: separatingFrom, allowLayoutContact: true)
+            ? CapsuleCorridorClear(direction, distance, out _, bodyOnly: true, separatingFrom: separatingFrom)
             : CorridorClear(direction, distance, out _))
             || !PursuitFloorCorridor(root, direction, distance, !articulated)) return false;
         // Floor is sampled every .15 m with the last sample clamped to the end. Any sample more
@@ -167,7 +166,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
         // A step must not point back toward the target (dot ≥ −.01), and it needs a clear corridor
         // and floor for up to .4 m ahead.
         bool moving = !clear && retreatLane && separation > .04f && Vector3.Dot(step, away) >= -.01f
-            && CapsuleCorridorClear(step, support, out _, separate: retreatTarget)
+            && CapsuleCorridorClear(step, support, out _, separatingFrom: retreatTarget)
             && InspectCapsuleFloorAhead(root, destination, step, support);
         // Losing the lane forces a fresh probe on a later frame.
         if (!moving) retreatLane = false;

@@ -1,10 +1,6 @@
 using System;
 using HarmonyLib;
 using Newtonsoft.Json;
-using Obruchnik.Assets;
-using Obruchnik.Gameplay;
-using Obruchnik.Paths;
-using Obruchnik.Perception;
 using Obruchnik.Technical;
 using Photon.Pun;
 using System.Collections.Generic;

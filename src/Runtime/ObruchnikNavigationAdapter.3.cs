@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
+using Obruchnik.Technical;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -497,7 +498,7 @@ namespace Obruchnik.Runtime
         {
             // Only the owning authority brakes, and never while the body is natively held.
             if (!Authority || !authored || !bridge ||
-                bridge.poses.State != ObruchnikNetworkState.Owner ||
+                bridge.poses.State != PhysicalPoseState.Ready ||
                 bridge.NativeHeld || bridge.NativeGrabberCount > 0 ||
                 (!authored.BodyThreeSupportOwns &&
                  !authored.BodyThreeSupportHolding &&

@@ -154,7 +154,7 @@ namespace Obruchnik.Runtime
 
             bool doorMustYield = false;
             MindState yieldGait = Mind.State;
-            bool doorYieldGait = yieldGait == MindState.Hunt || yieldGait == MindState.Search;
+            bool doorYieldGait = yieldGait == MindState.Chase || yieldGait == MindState.Search;
             if (foldNarrow && doorYieldGait)
             {
                 ProbeDoorAhead(root, body, 2f, true, true);
@@ -171,7 +171,7 @@ namespace Obruchnik.Runtime
             if (progressHeld) clearance = Mathf.Min(clearance, Vector3.Distance(root, progressGoal));
             if (straightOwnerHeld) clearance = Mathf.Min(clearance,
                 BodyCorridorRemaining(root));
-            bool clear = CapsuleCorridorClear(body, clearance, out Collider blocker, forgiving: true);
+            bool clear = CapsuleCorridorClear(body, clearance, out Collider blocker);
             if (!clear)
             {
                 // A blocked capsule first tries the door. Then an owned step is ended; otherwise a
@@ -373,7 +373,7 @@ namespace Obruchnik.Runtime
                 // carry, half stride at the current rotation in narrow mode, half stride with a
                 // small turn, a furniture lowering turn, and finally a turn without translation.
                 bool bodyStepClear = bodyLedStep
-                    || authored.BodyStepClear(command, desired, out failure, forgiving: true);
+                    || authored.BodyStepClear(command, desired, out failure);
                 DiagnosticBodyStepStage = bodyLedStep ? "body-led" : authored.LastBodyStepStage;
                 DiagnosticBodyStepFailure = bodyStepClear ? null : failure;
                 if (!bodyStepClear)
@@ -393,7 +393,7 @@ namespace Obruchnik.Runtime
                         Quaternion currentRotation = transform.rotation;
                         if (clear && Quaternion.Angle(currentRotation, desired) > 0.05f)
                         {
-                            if (authored.BodyStepClear(command, currentRotation, out string translationFailure, forgiving: true))
+                            if (authored.BodyStepClear(command, currentRotation, out string translationFailure))
                             {
                                 desired = currentRotation;
                                 bodyStepClear = translationFallback = true;
@@ -422,7 +422,7 @@ namespace Obruchnik.Runtime
                             && command.sqrMagnitude > 0.000016f)
                         {
                             Vector3 halfStride = command * 0.5f;
-                            if (authored.BodyStepClear(halfStride, desired, out _, forgiving: true))
+                            if (authored.BodyStepClear(halfStride, desired, out _))
                             {
                                 command = halfStride;
                                 stepSpeed *= 0.5f;
@@ -438,7 +438,7 @@ namespace Obruchnik.Runtime
                             && command.sqrMagnitude > 0.000016f)
                         {
                             Vector3 halfStride = command * 0.5f;
-                            if (authored.BodyStepClear(halfStride, currentRotation, out _, forgiving: true))
+                            if (authored.BodyStepClear(halfStride, currentRotation, out _))
                             {
                                 command = halfStride;
                                 stepSpeed *= 0.5f;
@@ -459,7 +459,7 @@ namespace Obruchnik.Runtime
                                 Quaternion candidate =
                                     Quaternion.AngleAxis(turnSign * turnStep, Vector3.up) * currentRotation;
                                 if (Vector3.Angle(candidate * Vector3.forward, faceDirection) > 12f) continue;
-                                if (!authored.BodyStepClear(command * 0.5f, candidate, out _, forgiving: true)) continue;
+                                if (!authored.BodyStepClear(command * 0.5f, candidate, out _)) continue;
                                 command *= 0.5f;
                                 stepSpeed *= 0.5f;
                                 desired = candidate;
@@ -482,7 +482,7 @@ namespace Obruchnik.Runtime
                                 Quaternion recoveryRotation = Quaternion.RotateTowards(
                                     currentRotation, tangentRotation, dt * 120f);
                                 if (Quaternion.Angle(currentRotation, recoveryRotation) > 0.05f
-                                    && authored.BodyStepClear(Vector3.zero, recoveryRotation, out _, forgiving: true))
+                                    && authored.BodyStepClear(Vector3.zero, recoveryRotation, out _))
                                 {
                                     desiredSpeed = stepSpeed = 0f;
                                     command = Vector3.zero;
@@ -498,7 +498,7 @@ namespace Obruchnik.Runtime
                         }
                         if (!bodyStepClear && Quaternion.Angle(currentRotation, desired) > 0.05f)
                         {
-                            if (authored.BodyStepClear(Vector3.zero, desired, out string turnFailure, forgiving: true))
+                            if (authored.BodyStepClear(Vector3.zero, desired, out string turnFailure))
                             {
                                 desiredSpeed = stepSpeed = 0f;
                                 command = Vector3.zero;

@@ -73,7 +73,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
         bool passageActive = !detourActive && authored.CapsulePassage
             && Vector3.Dot(route, authored.PassageAxis) > 0.25f
             && TryCenterCapsulePassage(root, ref waypointDirection);
-        if (Mind.State is MindState.Visible or MindState.Pursuit)
+        if (Mind.State is MindState.Chase or MindState.Chase)
         {
             // A stalled body with a contact seen within the last 1.5 ticks pushes that door. The
             // dot uses the unnormalised offset from the root, so -0.6 is a distance-weighted
@@ -358,7 +358,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
             && !NavMesh.Raycast(agent.nextPosition, recovered,
                 out _, Query)
             && CapsuleCorridorClear(direction, 0.16f, out _,
-                default, queryHits: true);
+                default);
     }
 
     private bool TryCenterCapsulePassage(Vector3 root, ref Vector3 direction)
@@ -508,7 +508,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
     private void RememberRecoveryPose()
     {
         if (fixtureMode || GroundSupports < 2
-            || bridge.poses.State != ObruchnikRootPoses.Mode.Authored
+            || bridge.poses.State != PhysicalPoseState.Ready
             || (bridge.combat && bridge.combat.WantsStop)
             || Vector3.Angle(transform.up, Vector3.up)
                 > 10f) return;
@@ -584,7 +584,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
     internal bool HasCheckedSupportedRouteStance()
     {
         if (!Initialized || fixtureMode || !Authority
-            || bridge.poses.State != ObruchnikRootPoses.Mode.Authored
+            || bridge.poses.State != PhysicalPoseState.Ready
             || !agent || !agent.enabled || !agent.isOnNavMesh
             || MissingLocalNavMesh || bridge.NativeHeld
             || bridge.NativeGrabberCount > 0) return false;
@@ -649,7 +649,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
                 if (Vector3.Dot(laneRoute, route) > .35f
                     || !detourMemory.Allows(now, Point(root), Point(pose.Position))
                     || !TryLevelCapsuleLane(root, laneRoute, distance,
-                        out Vector3 lane, queryHits: true)
+                        out Vector3 lane)
                     || !NavPoint(lane, out Vector3 laneDestination)
                     || (lane - laneDestination).sqrMagnitude > .01f) continue;
                 if (!BodyLaneReconnects(laneDestination, routeDestination)
@@ -682,9 +682,9 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
         Initialized && !fixtureMode && Authority
         && (!authored
             || (!authored.BodyThreeSupportOwns && !authored.BodyTrajectoryAbortActive)
-            || bridge.poses.State != ObruchnikRootPoses.Mode.Authored)
+            || bridge.poses.State != PhysicalPoseState.Ready)
         && (supportedPoseCount > 0
-            || bridge.poses.State == ObruchnikRootPoses.Mode.Authored)
+            || bridge.poses.State == PhysicalPoseState.Ready)
         && bridge.enemy.CurrentState != EnemyState.StunnedInit
         && (!bridge.combat || !bridge.combat.WantsStop);
 }

@@ -281,7 +281,7 @@ namespace Obruchnik.Runtime
             if (fixtureMode || !Initialized || !bridge || !bridge.Initialized || bridge.Dead || !Authority ||
                 (bridge.network && bridge.network.RecoveryPending) ||
                 !authored || !authored.Initialized || !bridge.poses.MovementCapsule ||
-                bridge.poses.State != PhysicalPoseState.Live ||
+                bridge.poses.State != PhysicalPoseState.Ready ||
                 !bridge.poses.ReadyTiltLockActive ||
                 bridge.NativeHeld ||
                 (bridge.combat && bridge.combat.MotionControl == CombatMotionControl.FullBody))
@@ -459,11 +459,11 @@ namespace Obruchnik.Runtime
         public bool SettlingAfterRejectedPose =>
             retryFlatPose || Time.timeAsDouble < Math.Max(settleUntil, retryPoseAt);
         public bool PlayerBumpKeepsFooting => Initialized && isActiveAndEnabled &&
-            bridge.poses.State == PhysicalPoseState.Live &&
+            bridge.poses.State == PhysicalPoseState.Ready &&
             Time.timeAsDouble < bumpFootingUntil && FloorBelowRoot();
 
         private bool RunningForBump => !fixtureMode && Mind.State == MindState.Chase && 
-            ActualSpeed >= 2f && bridge.poses.State == PhysicalPoseState.Live &&
+            ActualSpeed >= 2f && bridge.poses.State == PhysicalPoseState.Ready &&
             (!bridge.combat || !bridge.combat.OwnsPose);
         private bool Authority => fixtureMode || SemiFunc.IsMasterClientOrSingleplayer();
         public static AiPoint Point(Vector3 p) => new AiPoint(p.x, p.y, p.z);
@@ -567,7 +567,7 @@ namespace Obruchnik.Runtime
             previousRoamPoint = null;
             doorProgress.Reset();
             doorRouteDirty = false;
-            lastPushedDoor = lastPushedHinge = lastPushedGrab = null;
+            lastPushedDoor = null; lastPushedHinge = null; lastPushedGrab = null;
             doorBrakeUntil = 0d; grabProvoker = null; kickCooldown.Clear();
             observedRoutes.Clear(); searchedPoints.Clear();
             ResetBodyCorridor();

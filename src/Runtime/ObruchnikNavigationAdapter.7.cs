@@ -136,7 +136,7 @@ namespace Obruchnik.Runtime
         private void Grabbed() => ObserveGrabber(grabbingPlayer(bridge.nativeBody));
         internal void ObserveGrabber(PlayerAvatar player)
         {
-            if (fixtureMode || !Initialized || !bridge.Initialized || !Authority || bridge.Dead || bridge.NativeHeld || bridge.poses.State != ObruchnikPresentationState.Standing || bridge.enemy.IsStunned() || bridge.enemy.FreezeTimer > 0) return;
+            if (fixtureMode || !Initialized || !bridge.Initialized || !Authority || bridge.Dead || bridge.NativeHeld || bridge.poses.State != PhysicalPoseState.Ready || bridge.enemy.IsStunned() || bridge.enemy.FreezeTimer > 0) return;
             if (!player || !player.photonView || disabled(player) || dead(player)) return;
             double now = Time.timeAsDouble;
             // Only a new provoker, or one whose 0.3 s window lapsed, logs and resets pollAt.
@@ -345,7 +345,7 @@ namespace Obruchnik.Runtime
             driveSpeed = 0;
             turnStepUntil = 0;
             if (bridge && bridge.nativeBody && bridge.nativeBody.followTarget)
-                bridge.nativeBody.followTarget.SetPositionAndRotation(transform.position, Initialized && bridge.poses.State == ObruchnikPresentationState.Standing ? holdRotation : transform.rotation);
+                bridge.nativeBody.followTarget.SetPositionAndRotation(transform.position, Initialized && bridge.poses.State == PhysicalPoseState.Ready ? holdRotation : transform.rotation);
             if (agent && agent.enabled && agent.isOnNavMesh) { agent.isStopped = true; if (agent.hasPath) agent.ResetPath(); }
             goalValid = false;
         }

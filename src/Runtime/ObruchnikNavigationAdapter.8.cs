@@ -93,6 +93,28 @@ namespace Obruchnik.Runtime
             return true;
         }
 
+        /// <summary>
+        /// Whether the struck leaf still closes the lane along its approach, and the point to strike:
+        /// the leaf's point nearest the strike origin 1.1 m above the body. When it does not, the
+        /// reason says why: "leaf-unavailable" once the leaf can no longer swing or break,
+        /// "released" once the player who held it at the start has let go, "opening" within 12° of
+        /// its opening target, "lane-clear" when the movement capsule swept 2 m along the approach
+        /// meets nothing, and "lane-obstructed" when it meets another body first.
+        /// </summary>
+        internal bool DoorStrikeObstruction(DoorStrikeTarget target, out string reason, out Vector3 point)
+        {
+            reason = null;
+            point = default;
+            if (!target.Shape || !target.Leaf || !target.Hinge || !target.Joint || !target.Grab || target.Grab.dead || doorDead(target.Hinge) || !ObruchnikDoorPush.CanSwing(target.Leaf, target.Joint))
+            { reason = "leaf-unavailable"; return false; }
+            if (target.WasHeld && !(target.Grab.playerGrabbing?.Count > 0)) { reason = "released"; return false; }
+            if (Mathf.Abs(target.Joint.angle) >= ObruchnikDoorPush.OpeningTarget(target.Joint) - 12f) { reason = "opening"; return false; }
+            if (!bridge.poses.MovementCapsule || CapsuleCorridorClear(target.Approach, 2f, out var blocker, Vector3.zero, true) || !blocker) { reason = "lane-clear"; return false; }
+            if (blocker.attachedRigidbody != target.Leaf) { reason = "lane-obstructed"; return false; }
+            point = target.Shape.ClosestPoint(bridge.poses.body.position + Vector3.up * 1.1f);
+            return true;
+        }
+
         bool TryNudgeLoosePassageDoor(Collider obstruction, Rigidbody leaf, Vector3 approach, double now)
         {
             if (!leaf.GetComponentInParent<DirtFinderMapDoor>() || !leaf.TryGetComponent(out PhysGrabObject grab) || grab.dead || grab.playerGrabbing?.Count > 0 || (ShopKeycardDoor.instance && ShopKeycardDoor.instance.hingedPhysGrabObject == grab)) return false;
@@ -430,7 +452,7 @@ namespace Obruchnik.Runtime
         {
             // This counts every message, including ones rejected below.
             ++StepContactMessages;
-            if (!Initialized || !Authority || !authored || !authored.TerrainMode || bridge.poses.State != DroidPoses.Ownership.Animator) return;
+            if (!Initialized || !Authority || !authored || !authored.TerrainMode || bridge.poses.State != PhysicalPoseState.Ready) return;
             int count = collision.GetContacts(stepContacts);
             for (int i = 0; i < count; ++i)
             {

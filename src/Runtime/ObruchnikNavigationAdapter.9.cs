@@ -1,3 +1,4 @@
+using Obruchnik.Technical;
 using UnityEngine;
 using UnityEngine.AI;
 namespace Obruchnik.Runtime
@@ -23,9 +24,9 @@ namespace Obruchnik.Runtime
             bool bodyGrounded = GroundSupports >= 2;
             GroundSupports = 0;
             SupportAcceleration = 0f;
-            bool passenger = bridge.poses.State != ObruchnikCaptive.PoseState.Normal || now < spawnUntil;
+            bool passenger = bridge.poses.State != PhysicalPoseState.Ready || now < spawnUntil;
             ObruchnikAutomaticCombat combat = bridge.combat;
-            CombatMotionControl combatMotion = combat && combat.isActiveAndEnabled ? combat.MotionControl : CombatMotionControl.Normal;
+            CombatMotionControl combatMotion = combat && combat.isActiveAndEnabled ? combat.MotionControl : CombatMotionControl.Navigation;
             SetContacts(!passenger && !bridge.Dead);
             // Players are polled at most every 0.1 s rather than every tick. Fixture mode never
             // polls.
@@ -52,7 +53,7 @@ namespace Obruchnik.Runtime
             // range is held unblocked, a damage inspection runs, combat owns motion, or an
             // authored terrain step is still in progress.
             Mind.Tick(now, Point(root), observations, true, passenger, bridge.Dead,
-                doorPushing || (holdingAttackRange && !Blocked) || now < inspectUntil || combatMotion != CombatMotionControl.Normal
+                doorPushing || (holdingAttackRange && !Blocked) || now < inspectUntil || combatMotion != CombatMotionControl.Navigation
                     || (authored && !bridge.poses.MovementCapsule && authored.TerrainMode
                         && authored.TerrainStepInProgress && !authored.TerrainStepTimedOut && !Blocked), bodyGrounded);
             // Cleared after the mind has consumed it; the legacy gait sets it again further down
@@ -110,10 +111,10 @@ namespace Obruchnik.Runtime
                 doorProgress.Reset();
                 Stop();
                 // The authored body owns position and support while captive or downed.
-                if (!bridge.Dead && bridge.poses.State == ObruchnikCaptive.PoseState.Normal)
+                if (!bridge.Dead && bridge.poses.State == PhysicalPoseState.Ready)
                 {
                     GroundSupports = ProbeSoles(out float supportY);
-                    MaintainSupport(supportY);
+                    MaintainSupport(supportY, 1);
                     RememberRecoveryPose();
                 }
                 return;
@@ -124,7 +125,7 @@ namespace Obruchnik.Runtime
                 NavigationDispatch = "pose-retry";
                 StopMotor();
                 GroundSupports = ProbeSoles(out float retrySupportY);
-                MaintainSupport(retrySupportY);
+                MaintainSupport(retrySupportY, 1);
                 return;
             }
             // The unsigned cast matches combat motion values 1 and 2; StopWithGait is added

@@ -5,10 +5,6 @@ using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
-using Obruchnik.Attack;
-using Obruchnik.Contracts;
-using Obruchnik.Networking;
-using Obruchnik.Policy;
 using Obruchnik.Technical;
 
 namespace Obruchnik.Runtime {

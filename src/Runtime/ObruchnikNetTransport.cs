@@ -136,7 +136,7 @@ public sealed class ObruchnikNetTransport : MonoBehaviourPunCallbacks {
   // A new life or a baseline resets the event gate and clears cues, so sounds from the previous
   // life cannot replay.
   if(reason!=null){RejectedFrames++;return;}var s=receiver.Current;if(lastRemote==null||lastRemote.Life!=s.Life||baseline){events.Baseline(s);actor.audio.StopAll();actor.effects.Clear();}timeline.Push(s,baseline);transition=lastRemote!=null&&lastRemote.Cycle!=s.Cycle;lastRemote=s;if(baseline)waitingBaseline=false;ReceivedFrames++;if(!s.Active){actor.audio.StopAll();actor.effects.Clear();return;}
-  if(transition||s.Phase==CombatPhase.Inactive||s.Phase==CombatPhase.Idle||s.Phase==CombatPhase.Dead||s.Phase==CombatPhase.Dying){actor.audio.CancelAttack();actor.effects.Trail(false);}
+  if(transition||s.Phase==CombatPhase.Inactive||s.Phase==CombatPhase.Idle){actor.audio.CancelAttack();actor.effects.Trail(false);}
  }
  void Sound(string id,int variant){if(!Master||RecoveryPending||!actor.isActiveAndEnabled||view.ViewID<=0)return;var cycle=actor.combat?.Cycle;pending.Push(new(){Id=id,Lane=actor.audio.bank.Find(id)?.lane,Variant=variant,Life=life,Cycle=cycle?.Stamp.Cycle??0,Transition=cycle?.TransitionSequence??0,Warn=cycle!=null&&ObruchnikNetCuePolicy.IsWarning(id,cycle.Phase)});}
  void Effect(string kind,Vector3 position){if(!Master||RecoveryPending||!actor.isActiveAndEnabled||view.ViewID<=0)return;pending.Push(new(){Id=kind,X=position.x,Y=position.y,Z=position.z,Effect=true,Life=life});}

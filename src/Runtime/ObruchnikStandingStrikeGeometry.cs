@@ -48,7 +48,7 @@ internal static class ObruchnikStandingStrikeGeometry
             var pose = ObruchnikRigidPose.Capture(other);
             // The other collider is swept as stationary, with the same start and end pose.
             if (sweep.Sweep(spike, spikeFrom, spikeAtContact, other, pose, pose,
-                    512, 18, 5e-4f).Kind != ObruchnikSweepKind.None) return false;
+                    512, 18, 5e-4f).Kind != ObruchnikSweepKind.Clear) return false;
         }
         return true;
     }

@@ -65,4 +65,17 @@ internal sealed partial class ObruchnikStaticWorldIndex
         }
         return true;
     }
+
+    /// <summary>
+    /// An indexed collider is fresh while it is still relevant and keeps the shape signature and
+    /// exactly the pose it was captured with.
+    /// </summary>
+    internal bool Fresh(ObruchnikMotionGuard.WorldMotion motion)
+    {
+        var collider = motion.Collider;
+        if (!Relevant(collider) || ObruchnikWorldFrame.Signature(collider) != motion.From.Shape) return false;
+        var pose = ObruchnikRigidPose.Capture(collider);
+        return pose.Position.Equals(motion.From.Pose.Position) && pose.Rotation.Equals(motion.From.Pose.Rotation)
+            && pose.Scale.Equals(motion.From.Pose.Scale);
+    }
 }

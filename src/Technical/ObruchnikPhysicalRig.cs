@@ -49,7 +49,7 @@ public sealed class ObruchnikPhysicalRig:MonoBehaviour
 		foldedFeet=new Quaternion[4];
 		for(int i=0;i<4;i++)foldedFeet[i]=source.NativeWorld[source.legs[i].foot].rotation;
 	}
-	public void Capture(Matrix4x4[] matrices,bool stand)
+	public void Capture(Matrix4x4[] matrices,bool stand=false)
 	{
 		var t=stand?standing:entry;
 		var f=new Quaternion[4];

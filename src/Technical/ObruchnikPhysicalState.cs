@@ -325,7 +325,7 @@ public sealed class ObruchnikPhysicalState : MonoBehaviour {
 		if (Physics.Raycast(p + Vector3.up * SupportRayStart, Vector3.down, out var hit, 2.15f, supportMask, QueryTriggerInteraction.Ignore) && hit.normal.y > 0.8f) { y = hit.point.y; return true; }
 		y = 0; return false;
 	}
-	public bool Clear(float tolerance, bool observeAccepted = false) {
+	public bool Clear(float tolerance = ClearanceTolerance, bool observeAccepted = false) {
 		LastBlockLayer = -1;
 		clearanceObstacle = null;
 		// Syncs the transforms so the queries see poses just set by rig.Apply or by moving the
@@ -349,7 +349,7 @@ public sealed class ObruchnikPhysicalState : MonoBehaviour {
 		}
 		return true;
 	}
-	public bool EmbeddedInLevel(float minimumDepth) {
+	public bool EmbeddedInLevel(float minimumDepth = ClearanceTolerance) {
 		if (MovementCapsule) return !CapsuleClear(minimumDepth,true,false);
 		var bounds = new Bounds(transform.position, Vector3.zero);
 		for (var h = 0; h < hulls.Length; h++) {
