@@ -86,13 +86,17 @@ public class EnemyRigidbody : MonoBehaviour
     public UnityEvent onGrabbed = new(), onImpactLight = new(), onImpactMedium = new(), onImpactHeavy = new();
     private bool grabbed;
     public PlayerAvatar onGrabbedPlayerAvatar;
+    private float followSpeed = 10, followPausedUntil;
     // Held while its PhysGrabObject has grabbers; the first grab raises onGrabbed.
+    // Unless paused, its rigidbody's velocity changes so that it reaches the follow target within one fixed step.
     private void FixedUpdate()
     {
         var grabbers = TryGetComponent(out PhysGrabObject grab) ? grab.playerGrabbing : null;
         bool held = grabbers is { Count: > 0 };
         if (held && !grabbed) { onGrabbedPlayerAvatar = grabbers[0] ? grabbers[0].playerAvatar : null; onGrabbed.Invoke(); }
         grabbed = held;
+        if (followTarget && Time.time >= followPausedUntil && TryGetComponent(out Rigidbody body) && !body.isKinematic)
+            body.AddForce(SemiFunc.PhysFollowPosition(body.position, followTarget.position, body.velocity, followSpeed), ForceMode.VelocityChange);
     }
     // A heavy impact costs the enemy its heavy impact damage.
     public void HeavyImpact()
@@ -100,9 +104,9 @@ public class EnemyRigidbody : MonoBehaviour
         var health = enemy ? enemy.GetComponent<EnemyHealth>() : null;
         if (health && health.impactHurt) health.Hurt(health.impactHeavyDamage, Vector3.zero);
     }
-    public void OverrideFollowPosition(float time, float speed, float lerp = -1) { }
+    public void OverrideFollowPosition(float time, float speed, float lerp = -1) => followSpeed = speed;
     public void OverrideFollowRotation(float time, float speed) { }
-    public void DisableFollowPosition(float time, float resetSpeed) { }
+    public void DisableFollowPosition(float time, float resetSpeed) => followPausedUntil = Time.time + time;
     public void DisableFollowRotation(float time, float resetSpeed) { }
     public void DeactivateCustomGravity(float time) { }
     public void WarpDisable(float time) { }

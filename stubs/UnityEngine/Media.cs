@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's rendering, audio and animation components: they hold the values the
 // plug-in sets and reads; nothing is drawn or played.
+// Animation clips hold the Transform curves their content gives them and write those when sampled.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -76,7 +77,27 @@ namespace UnityEngine
     public struct AnimatorStateInfo { public float length; }
     public class RuntimeAnimatorController : Object { }
     public class Avatar : Object { }
-    public class AnimationClip : Object { public void SampleAnimation(GameObject go, float time) { } }
+    // Sampling writes each curve's value at that time onto the transform at its path below the object.
+    public class AnimationClip : Object
+    {
+        readonly List<(string path, string property, AnimationCurve curve)> curves = [];
+        public void SetCurve(string relativePath, System.Type type, string propertyName, AnimationCurve curve) => curves.Add((relativePath, propertyName, curve));
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var (path, property, curve) in curves)
+            {
+                var t = path.Length == 0 ? go.transform : go.transform.Find(path);
+                if (!t) continue;
+                float v = curve.Evaluate(time); Vector3 p = t.localPosition; Quaternion q = t.localRotation;
+                switch (property)
+                {
+                    case "localPosition.x": p.x = v; break; case "localPosition.y": p.y = v; break; case "localPosition.z": p.z = v; break;
+                    case "localRotation.x": q.x = v; break; case "localRotation.y": q.y = v; break; case "localRotation.z": q.z = v; break; case "localRotation.w": q.w = v; break;
+                }
+                t.localPosition = p; t.localRotation = q;
+            }
+        }
+    }
 }
 namespace UnityEngine.Rendering
 {
