@@ -83,7 +83,7 @@ namespace Obruchnik.Runtime
                 previous = Mind.State;
             }
             // A new roam point is chosen at most every 2 s.
-            if (Mind.State == MindState.Roam && !fixtureMode && now >= roamAt) { roamAt = now + 2; ChooseRoamPoint(root); }
+            if (Mind.State == MindState.Idle && !fixtureMode && now >= roamAt) { roamAt = now + 2; ChooseRoamPoint(root); }
             // The spawn timer is held at zero for as long as the mind is leaving.
             if (Mind.State == MindState.Leave && !fixtureMode) parent.SpawnedTimer = 0f;
             // The game's own reactions key off the target instead of being reimplemented here.
