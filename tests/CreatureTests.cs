@@ -178,4 +178,27 @@ public class CreatureTests
         Assert.Equal(frame.Joints, decoded.Joints);
         Assert.Equal(1, decoded.Flags & 1);
     }
+
+    [Fact]
+    public void ExtendedLoggingRecordsTheLiveCreature()
+    {
+        var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "obruchnik-" + System.Guid.NewGuid().ToString("N"));
+        System.Environment.SetEnvironmentVariable("BEPINEX_ROOT", root);
+        try
+        {
+            using var creature = Spawned(new Vector3(0, 0, 6));
+            var plugin = creature.Scene.Add<ObruchnikPlugin>("BepInEx");
+            plugin.Config.Bind("Diagnostics", "ExtendedLogging", false).Value = true;
+            creature.Tick(30);
+            plugin.enabled = false;
+            var records = System.IO.File.ReadAllLines(System.IO.Directory.GetFiles(System.IO.Path.Combine(root, "Obruchnik-Diagnostics"))[0]);
+            var monster = Newtonsoft.Json.Linq.JObject.Parse(records.First(line => line.Contains("\"event\":\"monster\"")));
+            Assert.Equal(creature.Enemy.GetComponent<PhotonView>().ViewID, (int)monster["view"]);
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("BEPINEX_ROOT", null);
+            if (System.IO.Directory.Exists(root)) System.IO.Directory.Delete(root, true);
+        }
+    }
 }
