@@ -44,7 +44,7 @@ public sealed partial class ObruchnikCombatQueryRig : IDisposable {
 	private CombatPhase configuredPhase;
 	private float phaseStart, phaseEnd;
 	internal bool EntryStart => blendEntry && configuredPhase == CombatPhase.Prepare;
-	internal bool EntryEnd => blendEntry && configuredPhase == (low ? CombatPhase.Rise : CombatPhase.Rise);
+	internal bool EntryEnd => blendEntry && configuredPhase == CombatPhase.Rise;
 	private readonly bool low;
 	private readonly bool dropOnly;
 	private readonly int[] entryBindings;

@@ -73,7 +73,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
         bool passageActive = !detourActive && authored.CapsulePassage
             && Vector3.Dot(route, authored.PassageAxis) > 0.25f
             && TryCenterCapsulePassage(root, ref waypointDirection);
-        if (Mind.State is MindState.Chase or MindState.Chase)
+        if (Mind.State == MindState.Chase)
         {
             // A stalled body with a contact seen within the last 1.5 ticks pushes that door. The
             // dot uses the unnormalised offset from the root, so -0.6 is a distance-weighted
