@@ -296,7 +296,7 @@ namespace Obruchnik.Runtime
                                     var required = Mathf.Max(0.06f, trailing * 0.75f) + rearward -
                                         2f * LocomotionCadence.Stride;
                                     if (NarrowConditions.HeadroomFit &&
-                                        -extra.Value * LocomotionCadence.Stride < required)
+                                        extra.Value * LocomotionCadence.Stride < required)
                                     {
                                         passageSearchFailure = "headroom";
                                         continue;

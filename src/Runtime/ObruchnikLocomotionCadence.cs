@@ -10,10 +10,10 @@ internal static class LocomotionCadence
 {
     internal const float Seconds = 0.02f;
     /// <summary>
-    /// The root's carry per tick as the headroom sums count it: the carry takes the root away from
-    /// the trailing feet, so it is negative. Two ticks of it are the slack each sum allows.
+    /// The root's carry per tick as the headroom sums count it. Two ticks of it are the slack each
+    /// sum allows.
     /// </summary>
-    internal const float Stride = -0.02f;
+    internal const float Stride = 0.02f;
 
     /// <summary>
     /// Extra ticks an offered step must prove when one fixed step spans more than a tick: 0 at
