@@ -18,7 +18,7 @@ namespace Obruchnik.Runtime
                 var time=0.02f*tick;
                 // The sideways offset eases in over 0.18 s and then holds at the full lateral
                 // amount.
-                var absoluteRoot=timedRearRoot+timedRearAxis*time+sideways*(lateral*Mathf.SmoothStep(0f,1f,time/0.18f));
+                var absoluteRoot=timedRearRoot+timedRearAxis*(step.Seconds+time)+sideways*(lateral*Mathf.SmoothStep(0f,1f,time/0.18f));
                 var root=absoluteRoot;
                 var sampled=CheckPassageSample(step,plantedStep,()=>AdvanceSpiderToRoot(pose,root,0.035f));
                 yield return null;
