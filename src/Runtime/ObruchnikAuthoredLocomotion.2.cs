@@ -121,7 +121,7 @@ namespace Obruchnik.Runtime {
                 freePursuit = true;
             }
             CanTranslate = command > 0.01f;
-            AuthoredTime = Mathf.Repeat(distance / motion.speed, motion.duration);
+            AuthoredTime = Mathf.Repeat(MotionDistance / motion.speed, motion.duration);
         }
 
         internal void SkipRejectedPursuitSample() => distance += 0.06f;
