@@ -118,7 +118,7 @@ public sealed partial class ObruchnikAuthoredLocomotion
             return true;
         }
         // Otherwise the plain plan is retried from the snapshot with the direct leg.
-        threeCompound = threeCompoundAttempted = threeCompoundPrepPlanned = false;
+        threeCompound = threeCompoundPrepPlanned = false;
         RestoreThreeInitialCandidate();
         ThreeSelectLeg(threeCompoundDirectLeg);
         return true;
