@@ -220,7 +220,7 @@ namespace Obruchnik.Runtime
             // replan, and the fourth abandons the goal and returns to Idle.
             if (now - progressAt < StallInterval - 1e-6) return;
             ResetProgress(now, position);
-            if (stalledRetries >= 3) { State = MindState.Idle; Target = 0; HasDestination = false; return; }
+            if (stalledRetries >= 3) { State = MindState.Idle; Target = 0; HasDestination = false; stalledRetries = 0; return; }
             stalledRetries++; Replans++; Replan = true;
         }
     }
