@@ -432,7 +432,7 @@ public sealed partial class ObruchnikNavigationAdapter : MonoBehaviour
         else posed = bridge.poses.walker.FollowPhysical(dt, out failure);
         if (!posed)
         {
-            Collider blocker = authored ? bridge.poses.walker.guard.BlockingCollider : null;
+            Collider blocker = authored && bridge.poses.walker.guard ? bridge.poses.walker.guard.BlockingCollider : null;
             if (!authored || !authored.BodyFollowing) RestoreRejectedGaitRoot();
             if (!fixtureMode && capsuleGait && authored) authored.FoldBesideObstacle(blocker);
             // Only the first rejection is logged.
