@@ -1790,8 +1790,11 @@ public sealed class ObruchnikNavigationAdapter : MonoBehaviour
                 CombatSupport();
                 return;
             }
-            var strikeWasTurning = authored.Turning;
-            authored.Plan(dt, 0, transform.forward, false);
+            var strikeWasTurning = authored && authored.Turning;
+            if (authored)
+            {
+                authored.Plan(dt, 0, transform.forward, false);
+            }
             if (strikeWasTurning)
             {
                 holdRotation = authored.TurnRotation;
