@@ -147,8 +147,8 @@ namespace Obruchnik.Runtime
                 }
                 // Read before planning, so a turn already under way keeps its rotation as the hold
                 // target.
-                bool spinning = authored.Turning;
-                if (authored.CapsuleGait)
+                bool spinning = authored && authored.Turning;
+                if (authored && authored.CapsuleGait)
                 {
                     int surface = -1;
                     // Sole contacts are probed only once the brake has brought speed down to 0.1
@@ -156,12 +156,12 @@ namespace Obruchnik.Runtime
                     if (combatMotion == CombatMotionControl.BrakeForDrop && ActualSpeed <= 0.1f) ProbeSoleContacts(out float heightAdvantage, 0.015f, out surface);
                     authored.PlanCapsuleGait(dt, 0f, false, default, surface);
                 }
-                else if (authored.BodyFollowing && authored.NarrowMode)
+                else if (authored && authored.BodyFollowing && authored.NarrowMode)
                 {
                     authored.SetBodyFootPlan(Vector3.zero, transform.rotation);
                     authored.PlanBodyFollowing(dt, 0f);
                 }
-                else authored.Plan(dt, 0f, transform.forward, false);
+                else if (authored) authored.Plan(dt, 0f, transform.forward, false);
                 if (spinning) holdRotation = authored.TurnRotation;
                 StopMotor();
                 Pose(dt);
