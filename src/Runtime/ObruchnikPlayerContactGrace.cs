@@ -18,8 +18,8 @@ internal sealed class ObruchnikPlayerContactGrace : MonoBehaviour
     /// </summary>
     internal static void Begin(ObruchnikGameAdapter actor, Collider contact, PlayerTumble tumble)
     {
-        var grace = actor.GetComponent<ObruchnikPlayerContactGrace>()
-                    ?? actor.gameObject.AddComponent<ObruchnikPlayerContactGrace>();
+        var grace = actor.GetComponent<ObruchnikPlayerContactGrace>();
+        if (!grace) grace = actor.gameObject.AddComponent<ObruchnikPlayerContactGrace>();
         void AddBody(Collider own)
         {
             grace.Add(own, contact);
