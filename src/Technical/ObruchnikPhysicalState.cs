@@ -301,6 +301,8 @@ public sealed class ObruchnikPhysicalState : MonoBehaviour {
 		rig.Apply();
 		held = false;
 		body.isKinematic = false;
+		// Tick stops for Dead, so the built-in gravity carries the corpse.
+		body.useGravity = true;
 		SetMovementCapsule(false);
 		State = PhysicalPoseState.Dead;
 		Changed?.Invoke(State);
