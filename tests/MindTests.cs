@@ -132,6 +132,11 @@ public class MindTests
         Assert.Equal(3, mind.Replans);
         Assert.Equal((MindState.Idle, 0), (mind.State, mind.Target));
         Assert.False(mind.HasDestination);
+        // The next goal gets its own three replans.
+        mind.Roam(new AiPoint(0, 0, 20));
+        for (var tick = 161; tick <= 200; tick++) Tick(mind, tick / 10.0);
+        Assert.True(mind.Replan);
+        Assert.Equal(MindState.Roam, mind.State);
     }
 
     [Fact]
