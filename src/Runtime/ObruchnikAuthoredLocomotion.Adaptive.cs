@@ -497,7 +497,7 @@ public sealed partial class ObruchnikAuthoredLocomotion
                 // within 0.3 s of release.
                 if (Time.timeAsDouble - adaptiveReleaseAt > 0.3 ||
                     Vector3.ProjectOnPlane(probe - adaptiveReleaseOrigin, Vector3.up)
-                        .sqrMagnitude > 0.12f * 0.12f)
+                        .sqrMagnitude > AdaptiveReleaseTravel * AdaptiveReleaseTravel)
                 {
                     reason = "adaptive-release-budget:" + leg;
                     return false;

@@ -285,7 +285,7 @@ namespace Obruchnik.Runtime
             if (double.IsNaN(retainedBodySince)) { retainedBodySince = now; retainedBodyLast = root; retainedBodyDistance = 0f; }
             else { retainedBodyDistance += Vector3.ProjectOnPlane(root - retainedBodyLast, Vector3.up).magnitude; retainedBodyLast = root; }
             // A rejected visual delta must not preserve this position forever.
-            if (now - retainedBodySince <= .35f && retainedBodyDistance <= .35f) return true;
+            if (now - retainedBodySince <= RetainedBodyLimit && retainedBodyDistance <= RetainedBodyLimit) return true;
             // A timeout is counted once per retention run.
             if (!retainedBodyTimedOut) { RetainedBodyTimeouts++; retainedBodyTimedOut = true; }
             reason = "visual-retained-pose-timeout";

@@ -171,7 +171,7 @@ namespace Obruchnik.Runtime
             if (!trajectoryReady) {
                 for (int i = 0; i < 2 && !trajectoryReady; i++) {
                     if (PlanBodyTrajectoryEdge(map, out reason)) {
-                        if (++trajectoryPlanEdge == 3) {
+                        if (++trajectoryPlanEdge == TrajectoryEdgeCount) {
                             trajectoryReady = true;
                             if (BodyTrajectoryAbortActive) BodyTrajectoryAbortResult = "executing";
                             else BodyTrajectoryPlans++;

@@ -366,7 +366,7 @@ namespace Obruchnik.Runtime
             /// A duration of zero or less falls back to 0.2 s. Callers can leave the duration unset
             /// without producing a zero-length step.
             /// </summary>
-            internal readonly float Seconds => duration > 0 ? duration : .2f;
+            internal readonly float Seconds => duration > 0 ? duration : RearSwingSeconds;
         }
         /// <summary>
         /// second stays null for a single-step plan, and limitingLeg stays -1 when no leg limits

@@ -228,7 +228,7 @@ public sealed partial class ObruchnikAuthoredLocomotion
             BodyFootPlannerRejects++; LastBodyFootFailure = "blocked-takeoff:" + rejection;
             // Rotating the start offset makes the next search, at least 0.08 s later, begin at a
             // different candidate.
-            bodyLandingOffset = (bodyLandingOffset + 1) % 7;
+            bodyLandingOffset = (bodyLandingOffset + 1) % BodyLandingCandidates;
             nextBodyLandingSearch = Time.timeAsDouble + 0.08;
             return false;
         }
@@ -237,9 +237,9 @@ public sealed partial class ObruchnikAuthoredLocomotion
         // platform or pretend a specific edge was reached. The most specific
         // nonzero rejection is retained after every valid candidate fails.
         int bestRank = 0;
-        for (int offset = 0; offset < 7; offset++)
+        for (int offset = 0; offset < BodyLandingCandidates; offset++)
         {
-            int choice = (offset + bodyLandingOffset) % 7;
+            int choice = (offset + bodyLandingOffset) % BodyLandingCandidates;
             LastBodyFootCandidate = choice;
             Vector3 delta = choice switch
             {
@@ -276,7 +276,7 @@ public sealed partial class ObruchnikAuthoredLocomotion
             return true;
         }
         BodyFootPlannerRejects++; LastBodyFootFailure = fallback;
-        bodyLandingOffset = (bodyLandingOffset + 1) % 7;
+        bodyLandingOffset = (bodyLandingOffset + 1) % BodyLandingCandidates;
         nextBodyLandingSearch = Time.timeAsDouble + 0.08;
         return false;
     }
@@ -331,7 +331,7 @@ public sealed partial class ObruchnikAuthoredLocomotion
             bodyLandingOrder[candidateCount++] = selected; bodyLegPriorities[selected] = 0;
         }
         if (candidateCount == 0) return false;
-        for (int offset = 0; offset < 7; offset++)
+        for (int offset = 0; offset < BodyLandingCandidates; offset++)
         {
             int leg = bodyLandingOrder[offset % candidateCount];
             // In repair, the first pass over the candidates tries choice 6, an in-place replant,
@@ -339,14 +339,14 @@ public sealed partial class ObruchnikAuthoredLocomotion
             // bodyLandingOffset 3, offsets 0..6 give choices 3,3,4,4,5,5,6 while the legs
             // alternate.
             int choice = repair && offset < candidateCount
-                ? 6 : (offset / candidateCount + bodyLandingOffset) % (repair ? 6 : 7);
+                ? 6 : (offset / candidateCount + bodyLandingOffset) % (repair ? 6 : BodyLandingCandidates);
             LastBodyFootCandidateLeg = leg; LastBodyFootCandidate = choice;
             // The return value reports failure: a staged landing returns false, and running out of
             // all seven tries returns true. The caller reads it as "failed".
             if (TryBodyLanding(map, leg, choice, heading, lead, repair)) return false;
         }
         BodyFootPlannerRejects++; nextBodyLandingSearch = Time.timeAsDouble + 0.04;
-        lastFailedBodyLeg = bodyLandingOrder[0]; bodyLandingOffset = (bodyLandingOffset + 1) % 7; return true;
+        lastFailedBodyLeg = bodyLandingOrder[0]; bodyLandingOffset = (bodyLandingOffset + 1) % BodyLandingCandidates; return true;
     }
     private bool TryBodyLanding(Matrix4x4 map, int leg, int choice, Quaternion heading,
         Vector3 lead, bool repair)
@@ -550,7 +550,7 @@ public sealed partial class ObruchnikAuthoredLocomotion
         {
             if (pendingRepairStart) BodyFootRepairsBlocked++;
             BodyFootPlannerRejects++;
-            bodyLandingOffset = (bodyLandingOffset + 1) % 7;
+            bodyLandingOffset = (bodyLandingOffset + 1) % BodyLandingCandidates;
             // Tens to hundreds of cancels/sec means the presented boundary is
             // impossible at this body pose. Rejected samples remain throttled;
             // once the same transition has failed repeatedly, drop the stale

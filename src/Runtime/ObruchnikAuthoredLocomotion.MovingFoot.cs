@@ -11,7 +11,7 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
     /// Duration is four grip ticks when a grip is active. With a 0.02 s tick it is 0.08 s;
     /// otherwise it is 0.12 s for a passage rear step and 0.08 s for other steps.
     /// </summary>
-    float ActiveMovingFootDuration => movingGripTick > 0f ? movingGripTick * 4f : movingPassageRearStep ? .12f : .08f;
+    float ActiveMovingFootDuration => movingGripTick > 0f ? movingGripTick * 4f : movingPassageRearStep ? PassageRearStepDuration : MovingFootDuration;
     void PrepareTrajectoryFeet(Matrix4x4 map, Matrix4x4[] source, int supportMask)
     {
         pendingBodySwing = bodySwing;

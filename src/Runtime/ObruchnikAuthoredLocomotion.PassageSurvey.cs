@@ -275,7 +275,7 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
                        Vector3.Dot(traversalDirection, portalDirection) > 0.25f) &&
                      !CommittedPassage(goal) && traversalSegmentLength > 0.01f &&
                      !RouteCrossesPortal(transform.position, portalPoint, portalDirection, PassageWidth,
-                         traversalDirection, traversalSegmentLength + (measuredJambApproach ? 0.35f : 0f),
+                         traversalDirection, traversalSegmentLength + (measuredJambApproach ? JambApproachAllowance : 0f),
                          portalDepth) &&
                      !RouteCrossesPortal(transform.position + segment, portalPoint, portalDirection, PassageWidth,
                          nextSegment.normalized, nextSegment.magnitude) &&

@@ -225,7 +225,7 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
         }
         // This is a running budget of 0.08 m per leg. Example: a leg that has already slid 0.07 m
         // rejects a further 0.015 m, since the total is 0.085 m.
-        if (supportRetargetSlide[leg] + travel > .08f)
+        if (supportRetargetSlide[leg] + travel > SupportRetargetBudget)
         {
             reason = $"supported-slide-budget:{leg}";
             return false;

@@ -30,7 +30,7 @@ namespace Obruchnik.Runtime
             }
             // Each leg can slide at most 0.08 m in total through retargets. Accepted shifts add to
             // supportRetargetSlide in FinishBodySupportRetarget.
-            if (supportRetargetSlide[leg] + shift > 0.08f)
+            if (supportRetargetSlide[leg] + shift > SupportRetargetBudget)
             {
                 BodySupportRetargetFailure = "support-swing-budget"; return false;
             }

@@ -108,7 +108,7 @@ bool ThreeLandingCandidate(out string reason)
 void ResetThreePrefixCandidate()
 {
     threeGoal=threeRequestedGoal;
-    threeBodyNodes=8;
+    threeBodyNodes=ThreeBodyNodes;
     threePrefixCandidate=threePrefixOffered=false;
     BodyThreeSupportPrefixFailure=null;BodyThreeSupportPrefixFailureEdge=-1;
     BodyThreeSupportPrefixFailureStage=null;BodyThreeSupportPrefixFailureSample=0;BodyThreeSupportPrefixFailureRoot=default;
@@ -119,7 +119,7 @@ bool TryThreePrefix(ThreePose last,string failure,out string reason)
     int completed=threePlanEdge-2;
     // A shortened plan is offered only once, after 4 to 7 of the 8 body nodes fitted, and only if
     // the body already moved about 0.06 horizontally. Otherwise the original failure stands.
-    if(completed<4||completed>=8||threeBodyNodes!=8||threePrefixCandidate||Vector3.ProjectOnPlane(last.root-threeOrigin,Vector3.up).magnitude<.059999f)return false;
+    if(completed<4||completed>=ThreeBodyNodes||threeBodyNodes!=ThreeBodyNodes||threePrefixCandidate||Vector3.ProjectOnPlane(last.root-threeOrigin,Vector3.up).magnitude<.059999f)return false;
     threePrefixCandidate=threePrefixOffered=true;
     BodyThreeSupportPrefixFailure=failure;BodyThreeSupportPrefixFailureEdge=threePlanEdge;
     BodyThreeSupportPrefixFailureStage=BodyThreeSupportProbeStage;BodyThreeSupportPrefixFailureSample=BodyThreeSupportProbeSample;

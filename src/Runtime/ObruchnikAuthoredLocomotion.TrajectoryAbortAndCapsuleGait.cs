@@ -908,8 +908,8 @@ public sealed partial class ObruchnikAuthoredLocomotion : MonoBehaviour
             {
                 Vector3 side = Vector3.Cross(Vector3.up, travel);
                 float offset = Vector3.Dot(desired - terrainLanePoint, side);
-                // The lateral offset from the lane is clamped to [-0.65, CycleStance].
-                desired += side * (Mathf.Clamp(offset, -.65f, CycleStance) - offset);
+                // The lateral offset from the lane is clamped to ±CycleStance.
+                desired += side * (Mathf.Clamp(offset, -CycleStance, CycleStance) - offset);
             }
         }
         CapsuleLandingProbes++;

@@ -29,7 +29,7 @@ public static class ObruchnikStandingReach
     {
         // Contact counts from 35% into the phase. With start 10 and duration .18, the slice begins
         // at about 10.063.
-        start = Math.Max(previous, phaseStart + phaseDuration * .35f);
+        start = Math.Max(previous, phaseStart + phaseDuration * ContactStart);
         end = Math.Min(current, phaseStart + phaseDuration);
         return previous >= phaseStart && current > previous && end > start;
     }
