@@ -249,7 +249,7 @@ bool ThreeSourceMismatch(string kind,int index=-1,ThreePose initial=null)
         if(initial!=null)
         {
             var bone=Rig.bindings[index].bone;var localPosition=bone.localPosition;var localRotation=bone.localRotation;var localScale=bone.localScale;var expectedRotation=initial.rotation[index];
-            line["bone"]=((UnityEngine.Object)bone).name;
+            line["bone"]=bone.name;
             line["positionDistance"]=Vector3.Distance(localPosition,initial.position[index]);
             line["rotationAngle"]=Quaternion.Angle(localRotation,expectedRotation);
             line["scaleDistance"]=Vector3.Distance(localScale,initial.scale[index]);
