@@ -312,7 +312,7 @@ public sealed class ObruchnikAutomaticCombat : MonoBehaviour {
 			if (!overCanopy && !lowContact && locomotion.NarrowMode && !locomotion.FurnitureFold
 				&& !locomotion.CanStrikeAlongPassage(player.transform.position)) return false;
 			float maximumAngle = locomotion.TerrainMode && navigation.HoldingAttackRange
-				&& locomotion.HasRearCapsuleSupport ? 72
+				&& locomotion.HasRearCapsuleSupport ? ObruchnikStandingReach.StairBraceAimDegrees
 				: lowContact ? 65 : 50;
 			// Planar reach runs from 0.7 m to 3.2 m, compared squared. The facing cone is 72° when
 			// holding range on supported terrain, 65° for low contact and 50° otherwise. A target

@@ -90,7 +90,7 @@ namespace Obruchnik.Runtime
                 // Pursuit slowdown reaches zero at 1.45 m from the target. At 2.0 m it allows
                 // (0.55 × 3.5) = 1.925. The attack-range hold starts at 1.55 m, just beyond the
                 // stop point.
-                nativeSpeed = Mathf.Min(nativeSpeed, Mathf.Max(0f, (distance - 1.45f) * 3.5f));
+                nativeSpeed = Mathf.Min(nativeSpeed, Mathf.Max(0f, (distance - ObruchnikStandingReach.StandOff) * 3.5f));
                 holdingAttackRange = distance <= 1.5500001f;
             }
 

@@ -352,7 +352,7 @@ namespace Obruchnik.Runtime
                 float distance = toDestination.magnitude;
                 // Speed ramps down near the target: 1.75 m away gives 1.05 m/s, and 1.45 m or
                 // closer gives 0. Attack range is held within 1.55 m.
-                speed = Mathf.Min(speed, Mathf.Max(0f, (distance - 1.45f) * 3.5f));
+                speed = Mathf.Min(speed, Mathf.Max(0f, (distance - ObruchnikStandingReach.StandOff) * 3.5f));
                 holdingAttackRange = distance <= 1.5500001f;
             }
             // Within 0.35 m, or with no steering left, the creature stops. A partial path still
