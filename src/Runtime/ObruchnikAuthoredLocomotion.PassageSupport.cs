@@ -274,7 +274,7 @@ namespace Obruchnik.Runtime
                                 // Ticks left after the first step's proven carry, counting the
                                 // tick it stopped on: 12 proven of 18 leaves 7.
                                 var remaining = 18 - first.Value + 1;
-                                var second_ = remaining * LocomotionCadence.Seconds;
+                                var remainingSeconds = remaining * LocomotionCadence.Seconds;
                                 PassageStep? nextFoot = null;
                                 if (second)
                                 {
@@ -305,7 +305,7 @@ namespace Obruchnik.Runtime
                                 }
                                 // Retreats are offered to forecasts only.
                                 if (!passageSearchForecast && retreat > 0f) continue;
-                                yield return new PassageSupportPlan(unproven, second_, nextFoot,
+                                yield return new PassageSupportPlan(unproven, remainingSeconds, nextFoot,
                                     retreat, -1);
                             }
         }
