@@ -264,9 +264,7 @@ namespace Obruchnik.Runtime
                             {
                                 if (!TryPassageTarget(leg, reach, inset, shape.Item1, yaw,
                                     out var unproven)) continue;
-                                string failure;
-                                var first = ProvePassagePlan(unproven, 18, out var firstFailure);
-                                failure = firstFailure;
+                                var first = ProvePassagePlan(unproven, 18, out var failure);
                                 if (first == null)
                                 {
                                     passageSearchFailure = failure; continue;
@@ -326,9 +324,7 @@ namespace Obruchnik.Runtime
                             {
                                 if (!TryLinkedPassageTarget(leg, trailing, inset, shape.Item1, yaw,
                                     out var unproven)) continue;
-                                string failure;
-                                var first = ProvePassagePlan(unproven, proof, out var firstFailure);
-                                failure = firstFailure;
+                                var first = ProvePassagePlan(unproven, proof, out var failure);
                                 if (first == null) { passageSearchFailure = failure; continue; }
                                 if (second)
                                 {
