@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Obruchnik.Tests;
 
-// Issue 7: a stair step planned and presented by the capsule gait, through the locomotion's own planning entry points.
+// A stair step planned and presented by the capsule gait, through the locomotion's own planning entry points.
 public class StairGaitTests
 {
     [Fact]
