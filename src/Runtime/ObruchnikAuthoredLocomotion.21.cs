@@ -406,9 +406,9 @@ namespace Obruchnik.Runtime
                 freePursuit = true;
             }
             CanTranslate = command > 0.01f;
-            // Pursuit time follows the chase loop alone. It uses raw distance, so the compact
-            // stride scale does not apply.
-            AuthoredTime = Mathf.Repeat(distance / bank.chase.speed, bank.chase.duration);
+            // Pursuit time follows the chase loop alone, read from the motion distance as the
+            // other paths read it, so the matched frame holds at any stride scale.
+            AuthoredTime = Mathf.Repeat(MotionDistance / bank.chase.speed, bank.chase.duration);
         }
 
         /// <summary>
